@@ -45,13 +45,13 @@ namespace Installer.InstallTools
             // written as given.
             if (string.IsNullOrWhiteSpace(nameDirectory))
             {
-                GlobalLog.Log(GlobalLog.LogLevel.Warn, "CreateVirtualDirectory was passed an empty directory name.");
+                GlobalLog.Log(GlobalLog.LogLevel.Warning, "CreateVirtualDirectory was passed an empty directory name.");
                 return false;
             }
 
             if (string.IsNullOrWhiteSpace(realPath))
             {
-                GlobalLog.Log(GlobalLog.LogLevel.Warn, "CreateVirtualDirectory was passed an empty real path.");
+                GlobalLog.Log(GlobalLog.LogLevel.Warning, "CreateVirtualDirectory was passed an empty real path.");
                 return false;
             }
 
@@ -135,12 +135,12 @@ namespace Installer.InstallTools
         {
             if (string.IsNullOrWhiteSpace(metabasePath))
             {
-                GlobalLog.Log(GlobalLog.LogLevel.Warn, "CreateAppPool was passed an empty metabase path.");
+                GlobalLog.Log(GlobalLog.LogLevel.Warning, "CreateAppPool was passed an empty metabase path.");
                 return false;
             }
             if (string.IsNullOrWhiteSpace(appPoolName))
             {
-                GlobalLog.Log(GlobalLog.LogLevel.Warn, "CreateAppPool was passed an empty App Pool Name.");
+                GlobalLog.Log(GlobalLog.LogLevel.Warning, "CreateAppPool was passed an empty App Pool Name.");
                 return false;
             }
 
@@ -182,7 +182,7 @@ namespace Installer.InstallTools
             if (string.IsNullOrWhiteSpace(nameDirectory))
             {
                 // Returns false for an empty name; the logged text names another method.
-                GlobalLog.Log(GlobalLog.LogLevel.Warn, "SetVirtualDirectoryExecutePermissions was passed an empty directory name.");
+                GlobalLog.Log(GlobalLog.LogLevel.Warning, "SetVirtualDirectoryExecutePermissions was passed an empty directory name.");
                 return false;
             }
 
@@ -231,7 +231,7 @@ namespace Installer.InstallTools
         {
             if (string.IsNullOrWhiteSpace(websiteUrl))
             {
-                GlobalLog.Log(GlobalLog.LogLevel.Warn, "AddSitesToSecurityConfigZone was passed an empty website Url.");
+                GlobalLog.Log(GlobalLog.LogLevel.Warning, "AddSitesToSecurityConfigZone was passed an empty website Url.");
                 return false;
             }
 
@@ -269,25 +269,25 @@ namespace Installer.InstallTools
 
             if (string.IsNullOrWhiteSpace(siteName))
             {
-                GlobalLog.Log(GlobalLog.LogLevel.Warn, "AddSiteBinding was passed an empty Site Name.");
+                GlobalLog.Log(GlobalLog.LogLevel.Warning, "AddSiteBinding was passed an empty Site Name.");
                 return false;
             }
 
             if (string.IsNullOrWhiteSpace(ipAddress))
             {
-                GlobalLog.Log(GlobalLog.LogLevel.Warn, "AddSiteBinding was passed an empty IP Address.");
+                GlobalLog.Log(GlobalLog.LogLevel.Warning, "AddSiteBinding was passed an empty IP Address.");
                 return false;
             }
 
             if (string.IsNullOrWhiteSpace(tcpPort))
             {
-                GlobalLog.Log(GlobalLog.LogLevel.Warn, "AddSiteBinding was passed an empty TCP Port.");
+                GlobalLog.Log(GlobalLog.LogLevel.Warning, "AddSiteBinding was passed an empty TCP Port.");
                 return false;
             }
 
             if (string.IsNullOrWhiteSpace(protocol))
             {
-                GlobalLog.Log(GlobalLog.LogLevel.Warn, "AddSiteBinding was passed an empty protocol.");
+                GlobalLog.Log(GlobalLog.LogLevel.Warning, "AddSiteBinding was passed an empty protocol.");
                 return false;
             }
             
@@ -354,13 +354,13 @@ namespace Installer.InstallTools
         {
             if (string.IsNullOrWhiteSpace(siteName))
             {
-                GlobalLog.Log(GlobalLog.LogLevel.Warn, "AddSSLCertificate was passed an empty site name.");
+                GlobalLog.Log(GlobalLog.LogLevel.Warning, "AddSSLCertificate was passed an empty site name.");
                 return false;
             }
 
             if (string.IsNullOrWhiteSpace(certHash))
             {
-                GlobalLog.Log(GlobalLog.LogLevel.Warn, "AddSSLCertificate was passed an certHash.");
+                GlobalLog.Log(GlobalLog.LogLevel.Warning, "AddSSLCertificate was passed an certHash.");
                 return false;
             }
 

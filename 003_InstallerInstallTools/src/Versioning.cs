@@ -17,7 +17,7 @@ namespace Installer.InstallTools {
 
     public bool CheckForAllowedVersions(string versionsAllowed) {
       if (string.IsNullOrEmpty(versionsAllowed)) {
-        GlobalLog.Log(GlobalLog.LogLevel.Warn, "CheckForAllowedVersions was passed an empty paramater.");
+        GlobalLog.Log(GlobalLog.LogLevel.Warning, "CheckForAllowedVersions was passed an empty paramater.");
         return false;
       }
 
@@ -54,7 +54,7 @@ namespace Installer.InstallTools {
 
     public bool CheckForNewerDisplayVersion(string installProductName, string currentDisplayVersion) {
       if (string.IsNullOrEmpty(installProductName) || string.IsNullOrEmpty(currentDisplayVersion)) {
-        GlobalLog.Log(GlobalLog.LogLevel.Warn, "CheckForNewerDisplayVersion was passed an empty paramater.");
+        GlobalLog.Log(GlobalLog.LogLevel.Warning, "CheckForNewerDisplayVersion was passed an empty paramater.");
         return false;
       }
       var isNewer = false;

@@ -183,7 +183,7 @@ namespace Installer.InstallTools
                     else
                     {
                         String output = m_commonClassInst.GetLogString("LOG_ServiceNoMoveRegistryNoOpen", serviceName, keyPath);
-                        InstallerUtil.GlobalLog.Log(InstallerUtil.GlobalLog.LogLevel.ApplicationError, output);
+                        InstallerUtil.GlobalLog.Log(InstallerUtil.GlobalLog.LogLevel.Error, output);
                         return output;
                     }
                 }
@@ -269,7 +269,7 @@ namespace Installer.InstallTools
                 else
                 {
                     string output = m_commonClassInst.GetLogString("LOG_ServiceNoStartBecauseRunning", displayServiceName);
-                    InstallerUtil.GlobalLog.Log(InstallerUtil.GlobalLog.LogLevel.ApplicationError, output);
+                    InstallerUtil.GlobalLog.Log(InstallerUtil.GlobalLog.LogLevel.Error, output);
                     return string.Empty;
                 }
 
@@ -281,7 +281,7 @@ namespace Installer.InstallTools
             }
             catch (System.InvalidOperationException ex)
             {
-                InstallerUtil.GlobalLog.Log(InstallerUtil.GlobalLog.LogLevel.ApplicationError, ex, "StartServiceWithTimeout performed an invalid operation while starting {0}.", displayServiceName);
+                InstallerUtil.GlobalLog.Log(InstallerUtil.GlobalLog.LogLevel.Error, ex, "StartServiceWithTimeout performed an invalid operation while starting {0}.", displayServiceName);
                 // An InvalidOperationException, such as one raised for a service already starting,
                 // is logged but treated as success.
                 return string.Empty;
@@ -487,7 +487,7 @@ namespace Installer.InstallTools
 
                 if (GetServiceLogOnAccount(serviceName).ToLowerInvariant() == expectedLogOnAccount.ToLowerInvariant())
                 {
-                    InstallerUtil.GlobalLog.Log(InstallerUtil.GlobalLog.LogLevel.ApplicationInformation, "CheckServiceLogOnAccount - service {0} did not have expected account of {1}.", serviceName, expectedLogOnAccount);
+                    InstallerUtil.GlobalLog.Log(InstallerUtil.GlobalLog.LogLevel.Info, "CheckServiceLogOnAccount - service {0} did not have expected account of {1}.", serviceName, expectedLogOnAccount);
                     return true;
                 }
                 else //LogOn account for service does not match the expected LogOnAccount return false
@@ -577,7 +577,7 @@ namespace Installer.InstallTools
             }
             catch (Exception ex)
             {
-                InstallerUtil.GlobalLog.Log(InstallerUtil.GlobalLog.LogLevel.ApplicationInformation, ex, "GetSecurityIdentifier account name {0} encountered a problem.", acctName);
+                InstallerUtil.GlobalLog.Log(InstallerUtil.GlobalLog.LogLevel.Info, ex, "GetSecurityIdentifier account name {0} encountered a problem.", acctName);
                 return string.Empty;
             }
 
@@ -762,7 +762,7 @@ namespace Installer.InstallTools
 
             String acctName = GetUserNameFromSid(strSID);
             Boolean isWriteOK = CheckAccountWriteAccessOnFolder(acctName, directory);
-            InstallerUtil.GlobalLog.Log(InstallerUtil.GlobalLog.LogLevel.ApplicationError,"Service [{0}] with Identifier [{1}] and LogOn account [{2}] has write access to directory [{3}] ---> {4}", serviceName, strSID, acctName, directory, isWriteOK);
+            InstallerUtil.GlobalLog.Log(InstallerUtil.GlobalLog.LogLevel.Error,"Service [{0}] with Identifier [{1}] and LogOn account [{2}] has write access to directory [{3}] ---> {4}", serviceName, strSID, acctName, directory, isWriteOK);
              
             return isWriteOK;
         }
@@ -834,7 +834,7 @@ namespace Installer.InstallTools
                     // 24 : Service Already Paused.
                     if (result == 0)
                     {
-                        InstallerUtil.GlobalLog.Log(InstallerUtil.GlobalLog.LogLevel.ApplicationError, "SetServiceLogOnAccount - Setting service [{0}] logOn account to [{1}] was successful.", serviceName, logOnAccount);
+                        InstallerUtil.GlobalLog.Log(InstallerUtil.GlobalLog.LogLevel.Error, "SetServiceLogOnAccount - Setting service [{0}] logOn account to [{1}] was successful.", serviceName, logOnAccount);
                         return true;
                     }
                     else

@@ -66,7 +66,7 @@ namespace Installer
 
             GlobalPropertyStore globalInformation = new GlobalPropertyStore(xmlInstallerInformation.Element("InstallGlobal"), true);
             Properties["GlobalXml"] = globalInformation.GlobalElement;
-            GlobalLog.Log(InstallerUtil.GlobalLog.LogLevel.INFORMATION, string.Format("Global is set."), globalInformation.GlobalElement);
+            GlobalLog.Log(InstallerUtil.GlobalLog.LogLevel.Info, string.Format("Global is set."), globalInformation.GlobalElement);
             // The culture is set before the first resource strings are read, so the confirmation
             // dialog uses the configured language.
             this.SetLanguage(globalInformation);
@@ -80,7 +80,7 @@ namespace Installer
             }
             else
             {
-                GlobalLog.Log(this, InstallerUtil.GlobalLog.LogLevel.WARNING, string.Format("Uninstall is called, but it is called with less than 1 Arg. The Args are supposed to be Args[0] = IONEEM"));
+                GlobalLog.Log(this, InstallerUtil.GlobalLog.LogLevel.Warning, string.Format("Uninstall is called, but it is called with less than 1 Arg. The Args are supposed to be Args[0] = IONEEM"), null);
                 uninstallApplicationName = LocalizationString.GetGeneralString("this_application");   // set it to "This Application" or equivalent
             }
 

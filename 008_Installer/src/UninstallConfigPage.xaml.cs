@@ -126,7 +126,7 @@ namespace Installer
 
             // Preset request list and check whether there are requests pending execution.
             System.Xml.Linq.XElement RequestListXml = this.GetPresetRequestListParm();
-            Installer.InstallerUtil.GlobalLog.Log(InstallerUtil.GlobalLog.LogLevel.INFORMATION, "BrokerElemenet: {0}", RequestListXml);
+            Installer.InstallerUtil.GlobalLog.Log(InstallerUtil.GlobalLog.LogLevel.Info, "BrokerElemenet: {0}", RequestListXml);
             // The request list has to be preset before RunBroker is called.
             this.brokerUser.PresetRequestList(RequestListXml);
 
@@ -202,7 +202,7 @@ namespace Installer
                  case RequestResultState.Failure:
                     InstallerUtil.GlobalLog.Log(
                         this,
-                        InstallerUtil.GlobalLog.LogLevel.ERROR,
+                        InstallerUtil.GlobalLog.LogLevel.Error,
                         "In Config Page request fail. Attached xArg.",
                         requestResult.RequestElement);
                     this.passedMode = PassedMode.Fail;

@@ -55,7 +55,7 @@ namespace Installer.DataBinding
                 default:
                     // This also covers integer values outside the defined members. They are logged
                     // only at debug level.
-                    GlobalLog.Log(this, GlobalLog.LogLevel.DEBUGINFORMATION, "New Status enum member not recognized: " + value);
+                    GlobalLog.Log(this, GlobalLog.LogLevel.Debug, "New Status enum member not recognized: " + value, null);
                     return new BitmapImage(new Uri("", UriKind.Relative));
             }
         }

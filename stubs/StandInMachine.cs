@@ -1,0 +1,63 @@
+// Stand-in support: the state that a fresh machine has from the start, written to the stand-ins'
+// registry (StandInRegistry) on first use: for WinNT:// the machine's SID and the built-in Users and
+// Administrators groups.
+namespace Stubs
+{
+    using System;
+    using System.Security.Principal;
+    using Microsoft.Win32;
+
+    internal static class StandInMachine
+    {
+        private const string AdsiRoot = StandInRegistry.Root + @"\ADSI\";
+
+        public static void Seed(string provider)
+        {
+            using (RegistryKey existing = StandInRegistry.Open(AdsiRoot + provider))
+            {
+                if (existing != null)
+                    return;
+            }
+            if (provider == "WinNT")
+            {
+                var random = new Random();
+                using (RegistryKey machine = StandInRegistry.Open(AdsiRoot + provider, true))
+                {
+                    machine.SetValue("(MachineSid)", string.Format("S-1-5-21-{0}-{1}-{2}", random.Next(), random.Next(), random.Next()));
+                    machine.SetValue("(NextRid)", 1000);
+                }
+                Add(provider, "Users", "Group", "objectSid", Binary(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null)));
+                Add(provider, "Administrators", "Group", "objectSid", Binary(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null)));
+            }
+        }
+
+        /// <summary>A new account's SID: the machine's SID and the next relative id.</summary>
+        public static byte[] NewSid()
+        {
+            using (RegistryKey machine = StandInRegistry.Open(AdsiRoot + "WinNT", true))
+            {
+                int rid = (int)machine.GetValue("(NextRid)");
+                machine.SetValue("(NextRid)", rid + 1);
+                return Binary(new SecurityIdentifier(machine.GetValue("(MachineSid)") + "-" + rid));
+            }
+        }
+
+        private static byte[] Binary(SecurityIdentifier sid)
+        {
+            var binary = new byte[sid.BinaryLength];
+            sid.GetBinaryForm(binary, 0);
+            return binary;
+        }
+
+        private static void Add(string provider, string path, string schemaClass, params object[] properties)
+        {
+            using (RegistryKey key = StandInRegistry.Open(AdsiRoot + provider + "\\" + path, true))
+            {
+                key.SetValue("(Class)", schemaClass);
+                key.SetValue("(Name)", path.Substring(path.LastIndexOf('\\') + 1));
+                for (int i = 0; i < properties.Length; i += 2)
+                    key.SetValue((string)properties[i], properties[i + 1]);
+            }
+        }
+    }
+}
