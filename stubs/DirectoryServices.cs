@@ -55,7 +55,7 @@ namespace System.DirectoryServices
         /// <summary>The schema class; its Name is the class name.</summary>
         public DirectoryEntry SchemaEntry
         {
-            get { return new DirectoryEntry(provider + "://" + host + "/Schema/" + SchemaClassName); }
+            get { return new DirectoryEntry(provider + "://" + host + "/Schema/" + SchemaClassName, "Class"); }
         }
 
         public PropertyCollection Properties
@@ -135,13 +135,13 @@ namespace System.DirectoryServices
             {
                 key.SetValue(ClassValue, schemaClass ?? SchemaClassName);
                 key.SetValue(NameValue, Name);
-                foreach (KeyValuePair<string, PropertyValueCollection> property in cache)
+                foreach (KeyValuePair<string, PropertyValueCollection> property in cache ?? Cache)
                 {
                     List<object> values = property.Value.Cast<object>().ToList();
                     if (values.Count == 0)
                         key.DeleteValue(property.Key, false);
-                    else if (values.Count == 1 && (values[0] is int || values[0] is byte[] || values[0] is string))
-                        key.SetValue(property.Key, values[0]);
+                    else if (values.Count == 1)
+                        key.SetValue(property.Key, values[0] is int || values[0] is byte[] ? values[0] : Convert.ToString(values[0]));
                     else
                         key.SetValue(property.Key, values.Select(Convert.ToString).ToArray(), RegistryValueKind.MultiString);
                 }
@@ -202,7 +202,7 @@ namespace System.DirectoryServices
         }
 
         /// <summary>Binds to the stored object, as ADSI does on first use.</summary>
-        private RegistryKey Load()
+        internal RegistryKey Load()
         {
             RegistryKey key = Open(false);
             if (key == null)
@@ -235,10 +235,9 @@ namespace System.DirectoryServices
 
         public IEnumerator GetEnumerator()
         {
-            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(parent.KeyPath))
+            using (RegistryKey key = parent.Load())
             {
-                string[] names = key == null ? new string[0] : key.GetSubKeyNames();
-                return names.Select(name => new DirectoryEntry(parent.ChildPath(name))).ToList().GetEnumerator();
+                return key.GetSubKeyNames().Select(name => new DirectoryEntry(parent.ChildPath(name))).ToList().GetEnumerator();
             }
         }
     }
@@ -279,7 +278,9 @@ namespace System.DirectoryServices
             set
             {
                 Clear();
-                if (value != null)
+                if (value is object[])
+                    InnerList.AddRange((object[])value);
+                else if (value != null)
                     InnerList.Add(value);
             }
         }

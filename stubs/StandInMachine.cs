@@ -1,6 +1,7 @@
 // Stand-in support: the state that a fresh machine has from the start, written to the stand-ins'
 // registry (StandInRegistry) on first use: for WinNT:// the machine's SID and the built-in Users and
-// Administrators groups.
+// Administrators groups; for IIS:// the Default Web Site (id 1, binding http *:80:) with its Root, and
+// DefaultAppPool.
 namespace Stubs
 {
     using System;
@@ -28,6 +29,14 @@ namespace Stubs
                 }
                 Add(provider, "Users", "Group", "objectSid", Binary(new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null)));
                 Add(provider, "Administrators", "Group", "objectSid", Binary(new SecurityIdentifier(WellKnownSidType.BuiltinAdministratorsSid, null)));
+            }
+            else if (provider == "IIS")
+            {
+                Add(provider, "W3SVC", "IIsWebService");
+                Add(provider, @"W3SVC\1", "IIsWebServer", "ServerComment", "Default Web Site", "Bindings", new[] { "http *:80:" });
+                Add(provider, @"W3SVC\1\Root", "IIsWebVirtualDir", "Path", @"C:\inetpub\wwwroot");
+                Add(provider, @"W3SVC\AppPools", "IIsApplicationPools");
+                Add(provider, @"W3SVC\AppPools\DefaultAppPool", "IIsApplicationPool");
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using Installer.InstallerUtil;
 
 namespace Installer.InstallTools
@@ -37,6 +38,14 @@ namespace Installer.InstallTools
                 GlobalLog.LogError(ex, "RunExecutable could not run {0}", cmd);
                 return ex.Message;
             }
+        }
+
+        /// <summary>
+        /// Now plus the given number of seconds, in the culture's full date-time pattern.
+        /// </summary>
+        public string GetTimeInFullDateTimePattern(string seconds)
+        {
+            return DateTime.Now.AddSeconds(Double.Parse(seconds, CultureInfo.InvariantCulture)).ToString(CultureInfo.CurrentCulture.DateTimeFormat.FullDateTimePattern);
         }
     }
 }
