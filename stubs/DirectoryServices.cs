@@ -86,14 +86,14 @@ namespace System.DirectoryServices
 
         public object Invoke(string methodName, params object[] args)
         {
-            switch (provider + ":" + SchemaClassName + "." + methodName)
+            switch ((provider + ":" + SchemaClassName + "." + methodName).ToLowerInvariant())
             {
-                case "WinNT:User.SetPassword":
+                case "winnt:user.setpassword":
                     Properties["Password"].Value = args[0];
                     if (!isNew)
                         CommitChanges();
                     return null;
-                case "WinNT:Group.Add":
+                case "winnt:group.add":
                     using (var member = new DirectoryEntry((string)args[0]))
                     {
                         string sid = new SecurityIdentifier((byte[])member.Properties["objectSid"].Value, 0).Value;
@@ -104,7 +104,7 @@ namespace System.DirectoryServices
                         CommitChanges();
                     }
                     return null;
-                case "IIS:IIsWebVirtualDir.AppCreate":
+                case "iis:iiswebvirtualdir.appcreate":
                     Properties["AppRoot"].Value = "/LM/" + string.Join("/", segments);
                     return null;
                 default:

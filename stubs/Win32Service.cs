@@ -101,7 +101,7 @@ namespace Stubs
                 return false;
             using (var user = new DirectoryEntry("WinNT://" + Environment.MachineName + "/" + account.Substring(slash + 1)))
             {
-                return user.Exists && user.SchemaClassName == "User";
+                return user.Exists && string.Equals(user.SchemaClassName, "User", StringComparison.OrdinalIgnoreCase);
             }
         }
     }

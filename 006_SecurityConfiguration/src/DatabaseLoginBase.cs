@@ -147,7 +147,7 @@ namespace Security.Configuration
             else
             {
                 var serverRole = Server.Roles[serverRoleName];
-                serverRole.AddMember(Name);
+                serverRole.AddMember(FullyQualifiedName);
             }
         }
     }

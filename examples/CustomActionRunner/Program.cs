@@ -13,7 +13,7 @@ namespace CustomActionRunner
     /// </summary>
     public static class Program
     {
-        private static readonly Assembly[] Libraries = { typeof(Installer.InstallTools.Versioning).Assembly };
+        private static readonly Assembly[] Libraries = { typeof(Installer.InstallTools.Versioning).Assembly, typeof(Security.Configuration.ProductLoginHelper).Assembly };
 
         public static int Main(string[] args)
         {
