@@ -47,6 +47,7 @@ namespace System.Management
 
     public class ObjectGetOptions
     {
+        public TimeSpan Timeout { get; set; }
     }
 
     public class InvokeMethodOptions
@@ -129,12 +130,9 @@ namespace System.Management
 
     public class ManagementObject : ManagementBaseObject
     {
-        internal WmiClass Class;
+        private readonly ManagementPath path;
+        private WmiClass wmiClass;
         internal string Key;
-
-        internal ManagementObject()
-        {
-        }
 
         public ManagementObject(string path) : this(new ManagementPath(path))
         {
@@ -142,14 +140,34 @@ namespace System.Management
 
         public ManagementObject(ManagementPath path)
         {
-            Class = WmiClass.Find(path.NamespacePath, path.ClassName);
+            this.path = path;
             Key = path.Key;
         }
 
         internal ManagementObject(WmiClass wmiClass, string key)
         {
-            Class = wmiClass;
+            this.wmiClass = wmiClass;
             Key = key;
+        }
+
+        /// <summary>The namespace of the object's path wins; a path without one takes the scope's.</summary>
+        public ManagementScope Scope { get; set; }
+
+        internal WmiClass Class
+        {
+            get
+            {
+                if (wmiClass == null)
+                    wmiClass = WmiClass.Find(path.NamespacePath ?? (Scope == null ? null : Scope.Path.NamespacePath), path.ClassName);
+                return wmiClass;
+            }
+        }
+
+        /// <summary>Binds to the class or instance, which must exist.</summary>
+        public void Get()
+        {
+            if (Class != null && Key != null)
+                BoundKey();
         }
 
         /// <summary>Reads the property from the instance as it stands now.</summary>
@@ -196,14 +214,13 @@ namespace System.Management
 
     public class ManagementClass : ManagementObject
     {
-        public ManagementClass(string path) : this(null, new ManagementPath(path), null)
+        public ManagementClass(string path) : base(path)
         {
         }
 
-        public ManagementClass(ManagementScope scope, ManagementPath path, ObjectGetOptions options)
+        public ManagementClass(ManagementScope scope, ManagementPath path, ObjectGetOptions options) : base(path)
         {
-            string namespacePath = path.NamespacePath ?? (scope == null ? null : scope.Path.NamespacePath);
-            Class = WmiClass.Find(namespacePath, path.ClassName);
+            Scope = scope;
         }
 
         public ManagementObjectCollection GetInstances()
@@ -315,7 +332,10 @@ namespace Stubs
             string name = (namespacePath ?? @"root\cimv2").Trim('\\').ToLowerInvariant();
             if (name == @"root\cimv2")
                 return new WmiClass[] { new Win32Service() };
-            throw new ManagementException("Invalid namespace");
+            IEnumerable<WmiClass> classes = ReportServerClass.Namespace(name);
+            if (classes == null)
+                throw new ManagementException("Invalid namespace");
+            return classes;
         }
 
         public static WmiClass Find(string namespacePath, string className)

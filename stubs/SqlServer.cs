@@ -234,14 +234,17 @@ namespace Microsoft.SqlServer.Management.Smo
 
         public LoginType LoginType { get; set; }
 
+        public string DefaultDatabase { get; set; }
+
         /// <summary>A SQL login keeps its password's hash; a Windows login needs the Windows account.</summary>
         public void Create(string password, LoginCreateOptions options)
         {
             if (server.Logins.Contains(Name))
                 throw User.Failed("Create", "Login", Name, "The server principal '" + Name + "' already exists.");
-            if (LoginType == LoginType.WindowsUser && !SqlStore.IsWindowsUser(Name))
+            if (LoginType == LoginType.WindowsUser && !(Name.Contains("\\") && StandInMachine.IsLocalUser(Name)))
                 throw User.Failed("Create", "Login", Name, "Windows NT user or group '" + Name + "' not found. Check the name again.");
-            server.Store.Add("Logins", Name, "LoginType", LoginType.ToString(), "PasswordHash", LoginType == LoginType.SqlLogin ? SqlStore.Hash(password) : "");
+            server.Store.Add("Logins", Name, "LoginType", LoginType.ToString(), "DefaultDatabase", DefaultDatabase ?? "master",
+                             "PasswordHash", LoginType == LoginType.SqlLogin ? SqlStore.Hash(password) : "");
         }
     }
 
@@ -291,7 +294,6 @@ namespace Microsoft.SqlServer.Management.Smo
 namespace Stubs
 {
     using System;
-    using System.DirectoryServices;
     using System.Linq;
     using System.Security.Cryptography;
     using System.Text;
@@ -307,6 +309,7 @@ namespace Stubs
         private static readonly string[] DatabaseRoles = { "public", "db_owner", "db_accessadmin", "db_securityadmin", "db_ddladmin", "db_backupoperator", "db_datareader", "db_datawriter", "db_denydatareader", "db_denydatawriter" };
         private static readonly Regex Batches = new Regex(@"^\s*GO\s*$", RegexOptions.Multiline | RegexOptions.IgnoreCase);
         private static readonly Regex DatabaseStatement = new Regex(@"^\s*(?<verb>CREATE|DROP)\s+DATABASE\s+(?:\[(?<name>[^\]]+)\]|(?<name>[\w$]+))", RegexOptions.Multiline | RegexOptions.IgnoreCase);
+        private static readonly Regex UseStatement = new Regex(@"^\s*USE\s+(?:\[(?<name>[^\]]+)\]|(?<name>[\w$]+))", RegexOptions.IgnoreCase);
         private readonly string root;
 
         public SqlStore(string dataSource)
@@ -333,18 +336,6 @@ namespace Stubs
             using (var sha = SHA256.Create())
             {
                 return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(password ?? ""))).Replace("-", "");
-            }
-        }
-
-        /// <summary>MACHINE\name for a local user of this machine.</summary>
-        public static bool IsWindowsUser(string login)
-        {
-            string[] parts = login.Split('\\');
-            if (parts.Length != 2 || !parts[0].Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase))
-                return false;
-            using (var user = new DirectoryEntry("WinNT://" + parts[0] + "/" + parts[1]))
-            {
-                return user.Exists && string.Equals(user.SchemaClassName, "User", StringComparison.OrdinalIgnoreCase);
             }
         }
 
@@ -382,11 +373,14 @@ namespace Stubs
             }
         }
 
-        /// <summary>Journals each batch as "[database] batch" and applies CREATE and DROP DATABASE.</summary>
+        /// <summary>Journals each batch as "[database] batch", following USE, and applies CREATE and DROP DATABASE.</summary>
         public int Execute(string database, string sql)
         {
             foreach (string batch in Batches.Split(sql).Where(b => b.Trim().Length > 0))
             {
+                Match use = UseStatement.Match(batch);
+                if (use.Success)
+                    database = use.Groups["name"].Value;
                 using (RegistryKey server = StandInRegistry.Open(root, true))
                 {
                     string[] journal = (string[])server.GetValue("Journal", new string[0]);

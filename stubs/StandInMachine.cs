@@ -1,10 +1,11 @@
 // Stand-in support: the state that a fresh machine has from the start, written to the stand-ins'
 // registry (StandInRegistry) on first use: for WinNT:// the machine's SID and the built-in Users and
-// Administrators groups; for IIS:// the Default Web Site (id 1, binding http *:80:) with its Root, and
-// DefaultAppPool.
+// Administrators groups; for IIS:// the Default Web Site (id 1, binding http *:80:) with its Root,
+// DefaultAppPool, and the running W3SVC service with IIS's version (Parameters\MajorVersion 7).
 namespace Stubs
 {
     using System;
+    using System.DirectoryServices;
     using System.Security.Principal;
     using Microsoft.Win32;
 
@@ -37,6 +38,26 @@ namespace Stubs
                 Add(provider, @"W3SVC\1\Root", "IIsWebVirtualDir", "Path", @"C:\inetpub\wwwroot");
                 Add(provider, @"W3SVC\AppPools", "IIsApplicationPools");
                 Add(provider, @"W3SVC\AppPools\DefaultAppPool", "IIsApplicationPool");
+                using (RegistryKey service = StandInRegistry.Open(@"SYSTEM\CurrentControlSet\Services\W3SVC", true))
+                {
+                    service.SetValue("DisplayName", "World Wide Web Publishing Service");
+                    service.SetValue("Start", 2);
+                    service.SetValue("Status", 4);
+                    service.CreateSubKey("Parameters").SetValue("MajorVersion", 7);
+                }
+            }
+        }
+
+        /// <summary>A local user of this machine, named name, .\name or MACHINE\name.</summary>
+        public static bool IsLocalUser(string account)
+        {
+            int slash = account.IndexOf('\\');
+            string machine = slash < 0 ? "." : account.Substring(0, slash);
+            if (machine != "." && !machine.Equals(Environment.MachineName, StringComparison.OrdinalIgnoreCase))
+                return false;
+            using (var user = new DirectoryEntry("WinNT://" + Environment.MachineName + "/" + account.Substring(slash + 1)))
+            {
+                return user.Exists && string.Equals(user.SchemaClassName, "User", StringComparison.OrdinalIgnoreCase);
             }
         }
 

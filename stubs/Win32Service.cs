@@ -5,7 +5,6 @@ namespace Stubs
 {
     using System;
     using System.Collections.Generic;
-    using System.DirectoryServices;
     using System.Management;
     using Microsoft.Win32;
 
@@ -89,20 +88,12 @@ namespace Stubs
             }
         }
 
-        /// <summary>Built-in service accounts, and local users as .\name or MACHINE\name.</summary>
+        /// <summary>Built-in service accounts, and local users.</summary>
         private static bool IsAccount(string account)
         {
-            if (string.Equals(account, "LocalSystem", StringComparison.OrdinalIgnoreCase) ||
-                account.StartsWith(@"NT AUTHORITY\", StringComparison.OrdinalIgnoreCase))
-                return true;
-            int slash = account.IndexOf('\\');
-            string machine = slash < 0 ? "." : account.Substring(0, slash);
-            if (machine != "." && !string.Equals(machine, Environment.MachineName, StringComparison.OrdinalIgnoreCase))
-                return false;
-            using (var user = new DirectoryEntry("WinNT://" + Environment.MachineName + "/" + account.Substring(slash + 1)))
-            {
-                return user.Exists && string.Equals(user.SchemaClassName, "User", StringComparison.OrdinalIgnoreCase);
-            }
+            return string.Equals(account, "LocalSystem", StringComparison.OrdinalIgnoreCase) ||
+                   account.StartsWith(@"NT AUTHORITY\", StringComparison.OrdinalIgnoreCase) ||
+                   StandInMachine.IsLocalUser(account);
         }
     }
 }

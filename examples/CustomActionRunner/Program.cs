@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Reflection;
@@ -8,8 +9,9 @@ namespace CustomActionRunner
 {
     /// <summary>
     /// The installer engine's part: creates a public class of the project's libraries by its name
-    /// and calls one of its public methods with string arguments, as the engine does on Windows.
-    /// Usage: CustomActionRunner.exe &lt;Class&gt; &lt;Method&gt; [arg ...]
+    /// and calls its public methods with string arguments, as the engine does on Windows. Calls
+    /// separated by "--" go to the same object, as the engine's calls do.
+    /// Usage: CustomActionRunner.exe &lt;Class&gt; &lt;Method&gt; [arg ...] [-- &lt;Method&gt; [arg ...]] ...
     /// </summary>
     public static class Program
     {
@@ -19,7 +21,7 @@ namespace CustomActionRunner
         {
             if (args.Length < 2)
             {
-                Console.Error.WriteLine("Usage: CustomActionRunner.exe <Class> <Method> [arg ...]");
+                Console.Error.WriteLine("Usage: CustomActionRunner.exe <Class> <Method> [arg ...] [-- <Method> [arg ...]] ...");
                 return 2;
             }
 
@@ -30,36 +32,49 @@ namespace CustomActionRunner
                 return 2;
             }
 
-            string[] values = args.Skip(2).ToArray();
-            MethodInfo method = type.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static)
-                .FirstOrDefault(m => m.Name == args[1] && m.GetParameters().Count(p => p.ParameterType != typeof(BackgroundWorker)) == values.Length);
-            if (method == null)
+            object target = null;
+            var call = new List<string>();
+            foreach (string arg in args.Skip(1).Concat(new[] { "--" }))
             {
-                Console.Error.WriteLine("{0} has no public method {1} that takes {2} arguments.", type.Name, args[1], values.Length);
-                return 2;
-            }
+                if (arg != "--")
+                {
+                    call.Add(arg);
+                    continue;
+                }
 
-            int next = 0;
-            object[] arguments = method.GetParameters().Select(p => p.ParameterType == typeof(BackgroundWorker) ? ProgressPrinter() : Convert(values[next++], p.ParameterType)).ToArray();
-            object result;
-            try
-            {
-                result = method.Invoke(method.IsStatic ? null : Activator.CreateInstance(type), arguments);
-            }
-            catch (TargetInvocationException ex)
-            {
-                Console.Error.WriteLine(ex.InnerException);
-                return 1;
-            }
+                MethodInfo method = type.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static)
+                    .FirstOrDefault(m => m.Name == call[0] && m.GetParameters().Count(p => p.ParameterType != typeof(BackgroundWorker)) == call.Count - 1);
+                if (method == null)
+                {
+                    Console.Error.WriteLine("{0} has no public method {1} that takes {2} arguments.", type.Name, call[0], call.Count - 1);
+                    return 2;
+                }
 
-            if (result is ArrayList)
-            {
-                foreach (object item in (ArrayList)result)
-                    Console.WriteLine(item);
-            }
-            else if (method.ReturnType != typeof(void))
-            {
-                Console.WriteLine(result);
+                int next = 1;
+                object[] arguments = method.GetParameters().Select(p => p.ParameterType == typeof(BackgroundWorker) ? ProgressPrinter() : Convert(call[next++], p.ParameterType)).ToArray();
+                if (!method.IsStatic && target == null)
+                    target = Activator.CreateInstance(type);
+                object result;
+                try
+                {
+                    result = method.Invoke(method.IsStatic ? null : target, arguments);
+                }
+                catch (TargetInvocationException ex)
+                {
+                    Console.Error.WriteLine(ex.InnerException);
+                    return 1;
+                }
+
+                if (result is ArrayList)
+                {
+                    foreach (object item in (ArrayList)result)
+                        Console.WriteLine(item);
+                }
+                else if (method.ReturnType != typeof(void))
+                {
+                    Console.WriteLine(result);
+                }
+                call.Clear();
             }
             return 0;
         }
