@@ -29,20 +29,9 @@ namespace System.Management
         PacketPrivacy = 6
     }
 
-    public enum ImpersonationLevel
-    {
-        Default = 0,
-        Anonymous = 1,
-        Identify = 2,
-        Impersonate = 3,
-        Delegate = 4
-    }
-
     public class ConnectionOptions
     {
         public AuthenticationLevel Authentication { get; set; }
-
-        public ImpersonationLevel Impersonation { get; set; }
     }
 
     public class ObjectGetOptions
@@ -61,7 +50,6 @@ namespace System.Management
 
         public ManagementPath(string path)
         {
-            Path = path;
             Match match = PathPattern.Match(path ?? string.Empty);
             NamespacePath = match.Groups["ns"].Success ? match.Groups["ns"].Value : null;
             ClassName = match.Groups["class"].Value;
@@ -69,11 +57,9 @@ namespace System.Management
                 Key = Regex.Replace(match.Groups["key"].Value, @"\\(.)", "$1");
         }
 
-        public string Path { get; private set; }
+        internal string NamespacePath { get; private set; }
 
-        public string NamespacePath { get; private set; }
-
-        public string ClassName { get; private set; }
+        internal string ClassName { get; private set; }
 
         internal string Key { get; private set; }
     }
@@ -88,12 +74,9 @@ namespace System.Management
         {
             // A scope path names a namespace, never a class.
             Path = new ManagementPath(path + ":");
-            Options = options;
         }
 
-        public ManagementPath Path { get; private set; }
-
-        public ConnectionOptions Options { get; set; }
+        internal ManagementPath Path { get; private set; }
 
         public void Connect()
         {
@@ -236,11 +219,6 @@ namespace System.Management
         internal ManagementObjectCollection(List<ManagementObject> objects)
         {
             this.objects = objects;
-        }
-
-        public int Count
-        {
-            get { return objects.Count; }
         }
 
         public IEnumerator GetEnumerator()

@@ -13,20 +13,20 @@ namespace Microsoft.SqlServer.Management.Common
 
     public class ServerConnection
     {
+        private readonly SqlConnection sqlConnection;
+
         public ServerConnection(SqlConnection sqlConnection)
         {
-            SqlConnectionObject = sqlConnection;
+            this.sqlConnection = sqlConnection;
             Store = new SqlStore(sqlConnection.DataSource);
         }
-
-        public SqlConnection SqlConnectionObject { get; private set; }
 
         internal SqlStore Store { get; private set; }
 
         /// <summary>Runs the batches (split at GO lines) in the connection's database.</summary>
         public int ExecuteNonQuery(string sqlCommand)
         {
-            string database = SqlConnectionObject.Database;
+            string database = sqlConnection.Database;
             return Store.Execute(string.IsNullOrEmpty(database) ? "master" : database, sqlCommand);
         }
     }
