@@ -210,6 +210,8 @@ namespace Stubs
                     this["KeyDeleted"] = "1";
                     return Result(0);
                 case "BackupEncryptionKey":
+                    if (Text("KeyDeleted") != "")
+                        return Result(Failed);
                     byte[] keyFile = Protect(EncryptionKey, text("Password"));
                     return Result(0, "KeyFile", keyFile, "Length", keyFile.Length);
                 case "RestoreEncryptionKey":

@@ -1,6 +1,7 @@
 // Stand-in for WMI's Win32_Service class (System.Management), over the services that the
 // ServiceController stand-in keeps in HKLM\SYSTEM\CurrentControlSet\Services: StartMode from Start,
-// StartName from ObjectName, and the methods ChangeStartMode and Change (its StartName).
+// StartName from ObjectName, and the methods ChangeStartMode and Change (its StartName, and its
+// StartPassword, which the stand-in keeps under HKLM\SOFTWARE\StandIns\ServicePasswords).
 namespace Stubs
 {
     using System;
@@ -83,6 +84,12 @@ namespace Stubs
                     if (!IsAccount((string)startName))
                         return Result(22);
                     service.SetValue("ObjectName", startName);
+                }
+                object startPassword;
+                if (input.TryGetValue("StartPassword", out startPassword) && startPassword != null)
+                {
+                    using (RegistryKey passwords = StandInRegistry.Open(StandInRegistry.Root + @"\ServicePasswords", true))
+                        passwords.SetValue(key, startPassword);
                 }
                 return Result(0);
             }

@@ -20,13 +20,17 @@ namespace Installer.Tests
         }
 
         [Fact]
-        public void AddStringToMaskHidesTheWordInFormattedMessages()
+        public void AddStringToMaskHidesTheWordInFormattedMessagesAndTheirExceptions()
         {
             GlobalLog.AddStringToMask("s3cretWord");
 
             GlobalLog.Log(GlobalLog.LogLevel.Info, "masked {0}: {1}", "user", "s3cretWord");
 
             Assert.Equal("masked user: ****", (string)LastEntry("masked user").Attribute("Message"));
+
+            GlobalLog.LogError(new InvalidOperationException("login s3cretWord refused"), "masked failure");
+
+            Assert.DoesNotContain("s3cretWord", (string)LastEntry("masked failure").Attribute("Message"));
         }
 
         [Fact]

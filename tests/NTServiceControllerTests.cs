@@ -1,4 +1,5 @@
 using System;
+using System.DirectoryServices.AccountManagement;
 using System.IO;
 using Installer.InstallTools;
 using Xunit;
@@ -95,6 +96,14 @@ namespace Installer.Tests
             Assert.True(controller.SetServiceLogOnAccount("TsLogOn", @"NT AUTHORITY\NetworkService", ""));
             Assert.Equal(@"NT AUTHORITY\NetworkService", TestMachine.Value(TestMachine.Services + "TsLogOn", "ObjectName"));
             Assert.True(controller.SetServiceLogOnAccount("TsLogOn", @"nt authority\networkservice", null));
+            using (var machine = new PrincipalContext(ContextType.Machine))
+            using (var user = new UserPrincipal(machine) { Name = "TsLogOnUser" })
+            {
+                user.SetPassword(" Pa55 word ");
+                user.Save();
+            }
+            Assert.True(controller.SetServiceLogOnAccount("TsLogOn", @".\TsLogOnUser", " Pa55 word "));
+            Assert.Equal(" Pa55 word ", TestMachine.Value(@"SOFTWARE\StandIns\ServicePasswords", "TsLogOn"));
 
             Assert.False(controller.SetServiceLogOnAccount("TsLogOn", @".\NoSuchUser", "pw"));
             Assert.False(controller.SetServiceLogOnAccount("TsLogOnMissing", "LocalSystem", ""));

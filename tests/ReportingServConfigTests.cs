@@ -100,6 +100,7 @@ namespace Installer.Tests
         public void ConfigureReportServer2008SetsUpA2008InstanceAndItsRoleAssignments()
         {
             machine.Install("CFG08", "10.0.1600.22");
+            TestMachine.AddService("ReportServer", 3);
             string keys = TestRun.NewFolder();
             rs.GetRSVersion("CFG08");
 
@@ -108,6 +109,7 @@ namespace Installer.Tests
             Assert.True(new ReportingServConfig().VerifyConfiguration("CFG08"));
             Assert.True(rs.IsReportServerFunctioning2008("localhost", "CFG08", 1000));
             Assert.True(File.Exists(Path.Combine(keys, "ReportingServices2008EncryptionKeyBackup.snk")));
+            Assert.False(TestMachine.Running("ReportServer"));
             Assert.Equal(@"NT AUTHORITY\NetworkService", TestMachine.Value(TestMachine.Services + "ReportServer$CFG08", "ObjectName"));
             Assert.Equal("http://localhost:80/;http://+:80/", ReportingServicesMachine.State("CFG08", "Urls_ReportServerWebService"));
             Assert.Equal("Reports_CFG08", ReportingServicesMachine.State("CFG08", "VirtualDirectoryReportManager"));
@@ -125,6 +127,7 @@ namespace Installer.Tests
         public void ConfigureReportServer2008SimpleSetsUpA2008Instance()
         {
             machine.Install("SIM08", "10.0.1600.22");
+            TestMachine.AddService("ReportServer", 3);
             rs.GetRSVersion("SIM08");
 
             Assert.True(rs.ConfigureReportServer2008Simple("sa", "Pa55word!", "RSDBSIM08", "MSSQLSERVER", "localhost", "SIM08", "Server=RSDBSIM08", false));
@@ -132,6 +135,7 @@ namespace Installer.Tests
             Assert.True(new ReportingServConfig().VerifyConfiguration("SIM08"));
             Assert.Equal("ReportServer_SIM08", ReportingServicesMachine.State("SIM08", "VirtualDirectoryReportServer"));
             Assert.Contains("[master] CREATE DATABASE [ReportServer$SIM08]", ReportingServicesMachine.Journal("RSDBSIM08"));
+            Assert.False(TestMachine.Running("ReportServer"));
         }
 
         [Fact]

@@ -26,7 +26,7 @@ namespace Installer.Tests
         [Fact]
         public void StartsUninstallFromACopyUnderTheTempFolder()
         {
-            string log = Launch("Product");
+            string log = Launch("\"My Product\"");
 
             string copy = Directory.GetDirectories(tempFolder).Single();
             Assert.True(File.Exists(Path.Combine(copy, "UninstallLauncher.exe")));
@@ -34,7 +34,7 @@ namespace Installer.Tests
             var watch = Stopwatch.StartNew();
             while (!File.Exists(started) && watch.ElapsedMilliseconds < 30000)
                 Thread.Sleep(100);
-            Assert.Equal("Product", File.ReadAllText(started));
+            Assert.Equal("My Product", File.ReadAllText(started));
             Assert.False(File.Exists(Path.Combine(installFolder, "args.txt")));
             Assert.Contains("DestFolder is " + copy, log);
             Assert.Contains("Process started", log);

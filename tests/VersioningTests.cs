@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using Installer.InstallTools;
 using Xunit;
@@ -26,6 +27,24 @@ namespace Installer.Tests
             string output = TestRun.Mono(Path.Combine(TestRun.OutputFolder, "CustomActionRunner.exe"), "Versioning CheckForNewerDisplayVersion VersionProduct 6.2.1");
 
             Assert.Equal("True", output.Trim());
+        }
+
+        [Fact]
+        public void DisplayVersionsAreComparedPartByPartInAnyCulture()
+        {
+            PriorInstall("TwoDigitProduct", 1, "6.10");
+            PriorInstall("DottedProduct", 1, "6.2.1");
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            try
+            {
+                Assert.True(versioning.CheckForNewerDisplayVersion("TwoDigitProduct", "6.9"));
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                Assert.False(versioning.CheckForNewerDisplayVersion("DottedProduct", "6.3"));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

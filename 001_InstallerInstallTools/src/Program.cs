@@ -82,12 +82,13 @@ namespace Installer.InstallTools
                 WriteLog("Before run command line. command is {0}, args line is {1}", destUninstallExePath, args_line);
                 // The launcher does not wait for the uninstaller, so it exits and releases its own
                 // files in the install folder.
-                var myProcess = Process.Start(destUninstallExePath, args_line);
+                // The name is quoted so that one with spaces reaches Uninstall.exe as one argument.
+                var myProcess = Process.Start(destUninstallExePath, "\"" + args_line + "\"");
                 WriteLog("Process started. Process is {0}", myProcess.ToString());
             }
             catch (Exception ex)
             {
-                WriteLog("UninstallLauncher.exe has exception: " + ex);
+                WriteLog("UninstallLauncher.exe has exception: {0}", ex);
             }
             WriteLog("End=====");
 

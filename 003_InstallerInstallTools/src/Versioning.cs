@@ -83,16 +83,17 @@ namespace Installer.InstallTools {
       }
 
       try {
-        var xmlTextReader = new XmlTextReader(prodInfoFile);
-        // With no resolver and DTDs ignored, the reader fetches no external entities while
-        // scanning the file.
-        xmlTextReader.XmlResolver = null;
-        xmlTextReader.DtdProcessing = DtdProcessing.Ignore;
-        while (xmlTextReader.Read()) {
-          // This matches the exact text of any node, whether element text, attribute or
-          // whitespace. Leading or trailing spaces prevent a match.
-          if (xmlTextReader.Value == version) {
-            return true;
+        using (var xmlTextReader = new XmlTextReader(prodInfoFile)) {
+          // With no resolver and DTDs ignored, the reader fetches no external entities while
+          // scanning the file.
+          xmlTextReader.XmlResolver = null;
+          xmlTextReader.DtdProcessing = DtdProcessing.Ignore;
+          while (xmlTextReader.Read()) {
+            // This matches the exact text of any node, whether element text, attribute or
+            // whitespace. Leading or trailing spaces prevent a match.
+            if (xmlTextReader.Value == version) {
+              return true;
+            }
           }
         }
       } catch (Exception ex) {
@@ -104,13 +105,13 @@ namespace Installer.InstallTools {
 
     private bool IsDisplayVersionGreatherThanCurrent(string uninstRegPath, string currentDisplayVersion) {
       var priorDisplayVersion = GetValueFromHkeyLocalMachine(uninstRegPath, "DisplayVersion");
-      var priorDisplayVersionAsDouble = CastStringToDouble(priorDisplayVersion);
-      var currentDisplayVersionAsDouble = CastStringToDouble(currentDisplayVersion);
+      var priorDisplayVersionAsVersion = CastStringToVersion(priorDisplayVersion);
+      var currentDisplayVersionAsVersion = CastStringToVersion(currentDisplayVersion);
 
       // This also returns true when the versions are equal. When both strings are missing or fail
-      // to parse, both sides become 0 and it still returns true. The check in
+      // to parse, both sides become 0.0 and it still returns true. The check in
       // CheckForNewerDisplayVersion still needs Completed to equal 1.
-      return priorDisplayVersionAsDouble >= currentDisplayVersionAsDouble;
+      return priorDisplayVersionAsVersion >= currentDisplayVersionAsVersion;
     }
 
     private static bool IsPriorInstallComplete(string uninstRegPath) {
@@ -137,30 +138,19 @@ namespace Installer.InstallTools {
       return string.Empty;
     }
 
-    private double CastStringToDouble(string valueToCast) {
+    private Version CastStringToVersion(string valueToCast) {
       try {
         if (!string.IsNullOrEmpty(valueToCast)) {
-          // NOTE: Display Version may have more than one decimal point, keep only the first.
-          return Convert.ToDouble(RemoveInvalidDotsFromString(valueToCast));
+          // NOTE: Display Version is compared part by part, so 6.10 is greater than 6.9. A lone
+          // major version gets ".0", as in CheckForAllowedVersions.
+          return Version.Parse(Regex.Replace(valueToCast, @"^(\d+)$", @"$1.0", RegexOptions.Singleline));
         }
       } catch (Exception ex) {
-        GlobalLog.LogError(ex, "CastStringToDouble encountered a problem");
+        GlobalLog.LogError(ex, "CastStringToVersion encountered a problem");
       }
 
       // NOTE: If Display Version dosnt exist re-install is required, and any new version is greater than 0.
-      return 0;
-    }
-
-    private static string RemoveInvalidDotsFromString(string stringToClean) {
-      var cleanString = string.Empty;
-      var splitString = stringToClean.Split(new[] { '.' });
-      var firstIteration = true;
-      foreach (var dottedItem in splitString) {
-        cleanString += firstIteration ? string.Format("{0}.", dottedItem) : dottedItem;
-        firstIteration = false;
-      }
-
-      return cleanString;
+      return new Version(0, 0);
     }
   }
 }

@@ -83,7 +83,11 @@ namespace Installer.InstallTools
             {
                 // The subkey names under regKeyMeta are used directly as service names in both
                 // loops.
-                String[] subKeyList = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(regKeyMeta).GetSubKeyNames();
+                String[] subKeyList;
+                using (Microsoft.Win32.RegistryKey metaKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(regKeyMeta))
+                {
+                    subKeyList = metaKey.GetSubKeyNames();
+                }
 
                 foreach (String serviceToStop in subKeyList)
                 {
@@ -153,11 +157,15 @@ namespace Installer.InstallTools
                 if ( rKey != null)
                 {
                     String keyPath = @"ServiceMetaData\" + serviceName;
-                    rKey = rKey.OpenSubKey(keyPath);
+                    using (Microsoft.Win32.RegistryKey parentKey = rKey)
+                    {
+                        rKey = parentKey.OpenSubKey(keyPath);
+                    }
                     if (rKey != null)
                     {
                         //Try getting the new key value first
                         String cmd = rKey.GetValue("UnregisterCommand").ToString();
+                        rKey.Close();
                         // The command is split at its last double quote: everything up to and
                         // including it is the quoted executable path, and the rest is the
                         // arguments. For example, "C:\a b\x.exe" -u gives the file "C:\a b\x.exe"
@@ -258,19 +266,21 @@ namespace Installer.InstallTools
 
                 // ServiceController accepts either a service name or a display name, so the
                 // translated name works here.
-                ServiceController wuAuServ = new ServiceController(displayServiceName);
-                // If service is already started no point in trying to start it
-                if (!(wuAuServ.Status == ServiceControllerStatus.Running))
+                using (ServiceController wuAuServ = new ServiceController(displayServiceName))
                 {
-                    wuAuServ.Start();
-                    TimeSpan tSpan = TimeSpan.FromSeconds((double)timeout);
-                    wuAuServ.WaitForStatus(ServiceControllerStatus.Running, tSpan);
-                }
-                else
-                {
-                    string output = m_commonClassInst.GetLogString("LOG_ServiceNoStartBecauseRunning", displayServiceName);
-                    InstallerUtil.GlobalLog.Log(InstallerUtil.GlobalLog.LogLevel.Error, output);
-                    return string.Empty;
+                    // If service is already started no point in trying to start it
+                    if (!(wuAuServ.Status == ServiceControllerStatus.Running))
+                    {
+                        wuAuServ.Start();
+                        TimeSpan tSpan = TimeSpan.FromSeconds((double)timeout);
+                        wuAuServ.WaitForStatus(ServiceControllerStatus.Running, tSpan);
+                    }
+                    else
+                    {
+                        string output = m_commonClassInst.GetLogString("LOG_ServiceNoStartBecauseRunning", displayServiceName);
+                        InstallerUtil.GlobalLog.Log(InstallerUtil.GlobalLog.LogLevel.Error, output);
+                        return string.Empty;
+                    }
                 }
 
             }
@@ -318,13 +328,14 @@ namespace Installer.InstallTools
                     }
 
                 }
-                ServiceController wuAuServ = new ServiceController(serviceName);
-
-                if (wuAuServ.Status != ServiceControllerStatus.Stopped)
+                using (ServiceController wuAuServ = new ServiceController(serviceName))
                 {
-                    wuAuServ.Stop();
-                    TimeSpan tSpan = TimeSpan.FromSeconds((double)timeout);
-                    wuAuServ.WaitForStatus(ServiceControllerStatus.Stopped, tSpan);
+                    if (wuAuServ.Status != ServiceControllerStatus.Stopped)
+                    {
+                        wuAuServ.Stop();
+                        TimeSpan tSpan = TimeSpan.FromSeconds((double)timeout);
+                        wuAuServ.WaitForStatus(ServiceControllerStatus.Stopped, tSpan);
+                    }
                 }
             }
             catch (System.ServiceProcess.TimeoutException ex)
@@ -731,13 +742,12 @@ namespace Installer.InstallTools
 
             String strSID = String.Empty;
 
-            // Any account name containing "system" maps to the LocalSystem SID S-1-5-18. The last
-            // test makes the first three redundant, and it also matches other account names that
-            // happen to contain "system".
-            if (logOnAccount.ToLowerInvariant().Contains(@"\system") ||
+            // An account named SYSTEM (NT AUTHORITY\SYSTEM or plain) or LocalSystem maps to the
+            // LocalSystem SID S-1-5-18.
+            if (logOnAccount.ToLowerInvariant().EndsWith(@"\system") ||
                 logOnAccount.ToLowerInvariant().Contains(@"local system") ||
                 logOnAccount.ToLowerInvariant().Contains(@"localsystem") ||
-                logOnAccount.ToLowerInvariant().Contains(@"system"))
+                logOnAccount.ToLowerInvariant() == @"system")
 
             {
                 strSID = @"S-1-5-18";
@@ -780,9 +790,6 @@ namespace Installer.InstallTools
 
             serviceName = CommonClass.RemoveWhiteSpace(serviceName);
             logOnAccount = CommonClass.RemoveWhiteSpace(logOnAccount);
-            // The password is passed through the same whitespace removal as the names, so any
-            // whitespace inside it is altered before it is used.
-            password = CommonClass.RemoveWhiteSpace(password);
 
             try
             {

@@ -39,6 +39,9 @@ namespace Installer.InstallTools
         [System.Runtime.InteropServices.DllImport("advapi32.dll", EntryPoint = "RegDeleteValue")]
         private static extern int RegDeleteValue(UIntPtr hKey, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.VBByRefStr)] ref string lpValueName);
 
+        [System.Runtime.InteropServices.DllImport("advapi32.dll", EntryPoint = "RegCloseKey")]
+        private static extern int RegCloseKey(UIntPtr hKey);
+
 
         /// <summary>
         /// NotSet means no version string has matched yet; VerifyConfiguration uses it as the cue
@@ -264,7 +267,7 @@ namespace Installer.InstallTools
                 // namespace becomes
                 // \\localhost\root\Microsoft\SqlServer\ReportServer\RS_SQL2\v10\admin.
                 WmiNamespace = @"\\localhost\root\Microsoft\SqlServer\ReportServer\RS_" + instanceName + @"\v10\admin";
-                WmiRSClass = @"\\localhost\root\Microsoft\SqlServer\ReportServer\RS_" + instanceName + @"\v10:MSReportServer_ConfigurationSetting";
+                WmiRSClass = @"\\localhost\root\Microsoft\SqlServer\ReportServer\RS_" + instanceName + @"\v10\admin:MSReportServer_ConfigurationSetting";
             }
             else if (version.StartsWith("9."))
             {
@@ -1589,6 +1592,7 @@ namespace Installer.InstallTools
                 tempBytes = new byte[tempCount];
 
                 tempVal = RegQueryValueEx_DllImport(hkHandler, valueName, 0, out tempType, tempBytes, ref tempCount);
+                RegCloseKey(hkHandler);
 
                 // Only a zero status from the second query counts as success.
                 if (tempVal == 0)
@@ -2408,6 +2412,7 @@ namespace Installer.InstallTools
 
                 if (tempVal == 0)
                 {
+                    RegCloseKey(hkHandler);
                     return true;
                 }
             }
@@ -3623,9 +3628,7 @@ namespace Installer.InstallTools
 
             this.SetDatabaseConnection(dbServerPlusInstance, userName, userPass, cReportServer + rsDbInstanceSuffix);
 
-            // The restart uses gRSInstanceName, which this method does not set; it holds whatever
-            // SetInstance or an earlier RSConnect left.
-            this.ReStartRSService(gRSInstanceName);
+            this.ReStartRSService(reportInstanceName);
 
             return true;
         }
@@ -4133,8 +4136,8 @@ namespace Installer.InstallTools
         {
 
             // The order of steps matters here. The service is checked and started, then the WMI
-            // object is connected and the configured check runs. After that the key is deleted and
-            // backed up, services are disabled, the identity, databases, credentials and rights
+            // object is connected and the configured check runs. After that the key is backed up
+            // and deleted, services are disabled, the identity, databases, credentials and rights
             // are set, and services are enabled. Last come the key restore, URL and directory
             // setup, a restart, and a second restore. Results of the individual steps are logged
             // and not checked, so the method returns true once the connection succeeds.
@@ -4163,12 +4166,12 @@ namespace Installer.InstallTools
                 return true;
             }
 
-            this.DeleteReportingServicesEncryptionKey(databaseInstanceName);
-
             string keyFilePath = System.IO.Path.Combine(encryptPath, "ReportingServices2008EncryptionKeyBackup.snk");
             // The copy returned here is the only source for the later restores. It is null when
             // the backup failed, which also clears _BackupSuccess.
             byte[] encryptionKeyFile = this.BackupReportingServicesEncryptionKey(keyFilePath, encryptPass);
+
+            this.DeleteReportingServicesEncryptionKey(databaseInstanceName);
 
             this.SetReportingServicesState(false);
             this.SetWindowsServiceIdentity(userName);
@@ -4235,7 +4238,7 @@ namespace Installer.InstallTools
             }
 
             this.ReserveURL2008(cRManager, reportServerName, reportInstanceName);
-            this.ReStartRSService(gRSInstanceName);
+            this.ReStartRSService(reportInstanceName);
 
             if (this._BackupSuccess == true)
             {

@@ -32,8 +32,9 @@ namespace Security.Configuration
             DatabaseAuthenticationType authenticationType;
 
             // Parsing ignores case, so "windows" and "SQL" both match; any text that is not an
-            // enum name, including null, throws.
-            if (Enum.TryParse<DatabaseAuthenticationType>(authenticationTypeText, true, out authenticationType))
+            // enum name or the number of one, including null, throws.
+            if (Enum.TryParse<DatabaseAuthenticationType>(authenticationTypeText, true, out authenticationType) &&
+                Enum.IsDefined(typeof(DatabaseAuthenticationType), authenticationType))
             {
                 return authenticationType;
             }

@@ -70,20 +70,16 @@ namespace Security.Configuration
         private static void AddUserToGroup(string userName, string group)
         {
             using (PrincipalContext principalContext = MachinePrincipalContext)
+            using (UserPrincipal user = UserPrincipal.FindByIdentity(principalContext, userName))
+            // The group may be a name or a SID string, such as the default Users SID.
+            using (GroupPrincipal groupPrincipal = GroupPrincipal.FindByIdentity(principalContext, group))
             {
-                UserPrincipal user = UserPrincipal.FindByIdentity(principalContext, userName);
-                // The group may be a name or a SID string, such as the default Users SID.
-                GroupPrincipal groupPrincipal = GroupPrincipal.FindByIdentity(principalContext, group);
-
                 DirectoryEntry directoryUser = (DirectoryEntry)user.GetUnderlyingObject();
                 DirectoryEntry directoryGroup = (DirectoryEntry)groupPrincipal.GetUnderlyingObject();
 
                 // Adds the member through the underlying ADSI object by its path.
                 directoryGroup.Invoke("Add", new object[] { directoryUser.Path.ToString() });
                 directoryGroup.CommitChanges();
-
-                user.Dispose();
-                groupPrincipal.Dispose();
             }
         }
     }

@@ -92,7 +92,7 @@ namespace Installer
                 uninstallProductString = UninstResources.ResourceUninst.ResourceManager.GetString("UninstallProduct");
             }
 
-            if (MessageBox.Show(UninstResources.ResourceUninst.ResourceManager.GetString("ConfirmUninstall"), UninstResources.ResourceUninst.ResourceManager.GetString("Confirmation"), System.Windows.MessageBoxButton.YesNo) == System.Windows.MessageBoxResult.No)
+            if (MessageBox.Show(string.Format(UninstResources.ResourceUninst.ResourceManager.GetString("ConfirmUninstall"), uninstallApplicationName), uninstallProductString, System.Windows.MessageBoxButton.YesNo) == System.Windows.MessageBoxResult.No)
             {
                 this.StartupOK = false;
                 return;

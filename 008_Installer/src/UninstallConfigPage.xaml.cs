@@ -167,6 +167,8 @@ namespace Installer
                 this.brokerUser = new BrokerUser(this, this.RequestListView, this.ProgressInfoText, UninstResources.ResourceUninst.ResourceManager, UninstResourcesCustom.ResourceUninst.ResourceManager);
             }
 
+            // Success is recorded only from NotSet, so the new run starts from NotSet.
+            this.passedMode = PassedMode.NotSet;
             System.Xml.Linq.XElement RequestListXml = this.GetPresetRequestListParm();
             this.brokerUser.PresetRequestList(RequestListXml);
 

@@ -229,8 +229,9 @@ namespace Installer.InstallerUtil
 
         private static void _Log(LogLevel level, Exception ex, string format, params object[] args)
         {
-            // Masking runs after formatting, so a masked word inside any argument is hidden too.
-            string mainMessage = MaskString(String.Format(format, args));
+            // Masking runs after formatting and after the exception text is added, so a masked
+            // word inside any argument or exception is hidden too.
+            string mainMessage = String.Format(format, args);
             if (ex != null)
             {
                 if (ex.InnerException == null)
@@ -245,7 +246,7 @@ namespace Installer.InstallerUtil
                 }
             }
 
-            GlobalLog.FireLogEvent(GetLogXml("Anonymous", level, mainMessage, null));
+            GlobalLog.FireLogEvent(GetLogXml("Anonymous", level, MaskString(mainMessage), null));
         }
 
         public static void Log(LogLevel level, string msg, XElement attached)
@@ -432,15 +433,13 @@ namespace Installer.InstallerUtil
             XElement xLogStripped = new XElement(xLog);
             StripSensitiveContent(xLogStripped);
 
-            // Added outside the lock, so concurrent callers may interleave entries in the shared
-            // tree.
-            XInstLogStripped.Add(xLogStripped);
             try
             {
-                // Serializes rewriting of the file; a failed write is swallowed and the entry
-                // stays in memory for the next rewrite.
+                // Serializes adding to the shared tree and rewriting of the file; a failed write
+                // is swallowed and the entry stays in memory for the next rewrite.
                 lock (typeof(GlobalLog))
                 {
+                    XInstLogStripped.Add(xLogStripped);
                     using (XmlWriter w = XmlWriter.Create(logFileName, WriterSettings))
                     {
                         XInstLogStripped.WriteTo(w);
