@@ -116,10 +116,12 @@ namespace Installer.InstallTools
         private static bool CheckAppPoolExists(string appPoolName)
         {
             //create connection to remote app pool
-            ServerManager iisAppPools = new ServerManager();
-            // Pool names are matched case-insensitively, so "MyPool" and "mypool" count as the
-            // same pool.
-            return iisAppPools.ApplicationPools.Any(pool => String.Compare(pool.Name, appPoolName, StringComparison.OrdinalIgnoreCase) == 0);
+            using (ServerManager iisAppPools = new ServerManager())
+            {
+                // Pool names are matched case-insensitively, so "MyPool" and "mypool" count as the
+                // same pool.
+                return iisAppPools.ApplicationPools.Any(pool => String.Compare(pool.Name, appPoolName, StringComparison.OrdinalIgnoreCase) == 0);
+            }
         }
         /// <summary>
         /// Creates an application pool on the IIS server.
@@ -152,21 +154,24 @@ namespace Installer.InstallTools
                     return false;
                 }
 
-                var appPoolsNode = new DirectoryEntry(metabasePath);
-
-                // An existing pool returns true before any metabase change, which keeps repeated
-                // installs idempotent.
-                if (CheckAppPoolExists(appPoolName))
+                using (var appPoolsNode = new DirectoryEntry(metabasePath))
                 {
-                    GlobalLog.Log(GlobalLog.LogLevel.Info, "CreateAppPool: Application pool '{0}' already exists.", appPoolName);
-                    return true;
-                }
+                    // An existing pool returns true before any metabase change, which keeps repeated
+                    // installs idempotent.
+                    if (CheckAppPoolExists(appPoolName))
+                    {
+                        GlobalLog.Log(GlobalLog.LogLevel.Info, "CreateAppPool: Application pool '{0}' already exists.", appPoolName);
+                        return true;
+                    }
 
-                DirectoryEntries children = appPoolsNode.Children;
-                // A new pool is created with the "IIsApplicationPool" schema and no further
-                // properties, so it takes server defaults.
-                DirectoryEntry newpool = children.Add(appPoolName, "IIsApplicationPool");
-                newpool.CommitChanges();
+                    DirectoryEntries children = appPoolsNode.Children;
+                    // A new pool is created with the "IIsApplicationPool" schema and no further
+                    // properties, so it takes server defaults.
+                    using (DirectoryEntry newpool = children.Add(appPoolName, "IIsApplicationPool"))
+                    {
+                        newpool.CommitChanges();
+                    }
+                }
             }
             catch (Exception ex)
             {
@@ -243,17 +248,19 @@ namespace Installer.InstallTools
 
                 // CreateSubKey opens the key when it already exists, so repeated calls overwrite
                 // the same values.
-                RegistryKey regKey = Registry.CurrentUser.CreateSubKey(keyName);
-                if (regKey == null)
+                using (RegistryKey regKey = Registry.CurrentUser.CreateSubKey(keyName))
                 {
-                    GlobalLog.LogError("AddSitesToSecurityConfigZone could not open regitery key '{0}'", keyName);
-                    return false;
-                }
+                    if (regKey == null)
+                    {
+                        GlobalLog.LogError("AddSitesToSecurityConfigZone could not open regitery key '{0}'", keyName);
+                        return false;
+                    }
 
-                // Value 2 is written for both schemes so the domain is mapped for http and https
-                // alike.
-                regKey.SetValue("http", 2);
-                regKey.SetValue("https", 2);
+                    // Value 2 is written for both schemes so the domain is mapped for http and https
+                    // alike.
+                    regKey.SetValue("http", 2);
+                    regKey.SetValue("https", 2);
+                }
             }
             catch (Exception ex)
             {
@@ -366,46 +373,48 @@ namespace Installer.InstallTools
 
             try
             {
-                ServerManager serverManager = new ServerManager();
-                // An unknown site name leaves site null; the resulting exception is caught below
-                // and yields false.
-                Site site = serverManager.Sites[siteName];
-
-                string bindingInfo = String.Format("{0}:{1}:{2}", ipAddress, tcpPort, hostHeader);
-                // Equals is case-sensitive here as in AddSiteBinding, so the arguments must match
-                // the binding created there.
-                var binding = site.Bindings.FirstOrDefault(b => b.Protocol.Equals(protocol) && b.BindingInformation.Equals(bindingInfo));
-
-                if (binding == null)
+                using (ServerManager serverManager = new ServerManager())
                 {
-                    GlobalLog.LogError("AddSSLCertificate bindings for site {0} could not be found.", siteName);
-                    return false;
-                }
+                    // An unknown site name leaves site null; the resulting exception is caught below
+                    // and yields false.
+                    Site site = serverManager.Sites[siteName];
 
-                // Any existing certificate is left in place, even if it differs from certHash.
-                if (binding.CertificateHash != null)
-                {
-                    GlobalLog.Log(GlobalLog.LogLevel.Info, "AddSSLCertificate site {0} already has certificate set.", siteName);
-                    return true;
-                }
+                    string bindingInfo = String.Format("{0}:{1}:{2}", ipAddress, tcpPort, hostHeader);
+                    // Equals is case-sensitive here as in AddSiteBinding, so the arguments must match
+                    // the binding created there.
+                    var binding = site.Bindings.FirstOrDefault(b => b.Protocol.Equals(protocol) && b.BindingInformation.Equals(bindingInfo));
 
-                // The certificate is attached through the binding's configuration method, not by
-                // setting the hash attribute.
-                var method = binding.Methods["AddSslCertificate"];
-                if (method == null)
-                {
-                    GlobalLog.LogError("AddSSLCertificate binding had no 'AddSslCertificate' method. Can not proceed in adding cert to site {0}", siteName);
-                    return false;
-                }
+                    if (binding == null)
+                    {
+                        GlobalLog.LogError("AddSSLCertificate bindings for site {0} could not be found.", siteName);
+                        return false;
+                    }
 
-                ConfigurationMethodInstance methodInstance = method.CreateInstance();
-                methodInstance.Input.SetAttributeValue("certificateHash", certHash);
-                // certificateStoreName is passed as given with no check, so an empty or mismatched
-                // store name is sent unchanged.
-                methodInstance.Input.SetAttributeValue("certificateStoreName", certStore); //this value is case sensitive
-                // Execute applies the change directly; no CommitChanges is made on this
-                // ServerManager.
-                methodInstance.Execute();
+                    // Any existing certificate is left in place, even if it differs from certHash.
+                    if (binding.CertificateHash != null)
+                    {
+                        GlobalLog.Log(GlobalLog.LogLevel.Info, "AddSSLCertificate site {0} already has certificate set.", siteName);
+                        return true;
+                    }
+
+                    // The certificate is attached through the binding's configuration method, not by
+                    // setting the hash attribute.
+                    var method = binding.Methods["AddSslCertificate"];
+                    if (method == null)
+                    {
+                        GlobalLog.LogError("AddSSLCertificate binding had no 'AddSslCertificate' method. Can not proceed in adding cert to site {0}", siteName);
+                        return false;
+                    }
+
+                    ConfigurationMethodInstance methodInstance = method.CreateInstance();
+                    methodInstance.Input.SetAttributeValue("certificateHash", certHash);
+                    // certificateStoreName is passed as given with no check, so an empty or mismatched
+                    // store name is sent unchanged.
+                    methodInstance.Input.SetAttributeValue("certificateStoreName", certStore); //this value is case sensitive
+                    // Execute applies the change directly; no CommitChanges is made on this
+                    // ServerManager.
+                    methodInstance.Execute();
+                }
 
             }
             catch (Exception ex)
@@ -446,9 +455,22 @@ namespace Installer.InstallTools
                 // HEAD asks the server to process the page without a response body, which is
                 // enough to start the application.
                 request.Method = "HEAD";
-                // The request is started asynchronously and its response is never read, so setup
-                // does not wait for the page.
-                request.BeginGetResponse(null, null);
+                // The request is started asynchronously, so setup does not wait for the page; the
+                // callback only ends the request and closes its response.
+                request.BeginGetResponse(result =>
+                {
+                    try
+                    {
+                        request.EndGetResponse(result).Close();
+                    }
+                    catch (WebException ex)
+                    {
+                        if (ex.Response != null)
+                        {
+                            ex.Response.Close();
+                        }
+                    }
+                }, null);
             }
             catch (Exception ex)
             {
