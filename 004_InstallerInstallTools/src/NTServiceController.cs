@@ -742,12 +742,13 @@ namespace Installer.InstallTools
 
             String strSID = String.Empty;
 
-            // An account named SYSTEM (NT AUTHORITY\SYSTEM or plain) or LocalSystem maps to the
-            // LocalSystem SID S-1-5-18.
-            if (logOnAccount.ToLowerInvariant().EndsWith(@"\system") ||
+            // Any account name containing "system" maps to the LocalSystem SID S-1-5-18. The last
+            // test makes the first three redundant, and it also matches other account names that
+            // happen to contain "system".
+            if (logOnAccount.ToLowerInvariant().Contains(@"\system") ||
                 logOnAccount.ToLowerInvariant().Contains(@"local system") ||
                 logOnAccount.ToLowerInvariant().Contains(@"localsystem") ||
-                logOnAccount.ToLowerInvariant() == @"system")
+                logOnAccount.ToLowerInvariant().Contains(@"system"))
 
             {
                 strSID = @"S-1-5-18";
