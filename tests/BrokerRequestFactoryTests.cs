@@ -8,7 +8,7 @@ namespace Installer.Tests
 {
     public class BrokerRequestFactoryTests
     {
-        private static readonly string Wizard = Path.Combine(TestRun.OutputFolder, "..", "..", "008_Installer", "src");
+        private static readonly string Wizard = Path.Combine(TestRun.OutputFolder, "..", "..", "src", "Uninstall");
 
         private static XElement Request(string commandLine, string setupPath, string warningExitCodes = null)
         {
