@@ -243,8 +243,8 @@ namespace Installer.InstallTools
             try
             {
                 // Whitespace is stripped because the URL becomes part of the registry key path.
-                string thyString = CommonClass.RemoveWhiteSpace(websiteUrl);
-                string keyName = string.Format(SecurityConfigZoneRegKey, thyString);
+                string domain = CommonClass.RemoveWhiteSpace(websiteUrl);
+                string keyName = string.Format(SecurityConfigZoneRegKey, domain);
 
                 // CreateSubKey opens the key when it already exists, so repeated calls overwrite
                 // the same values.

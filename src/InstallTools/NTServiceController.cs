@@ -128,8 +128,7 @@ namespace Installer.InstallTools
 
                 if (ServiceExists(serviceName) == true)
                 {
-                    Boolean output = true;
-                    return output.ToString();
+                    return Boolean.TrueString;
                 }
 
                 return winUtil.RunExecutable(cmd, args);
@@ -266,14 +265,14 @@ namespace Installer.InstallTools
 
                 // ServiceController accepts either a service name or a display name, so the
                 // translated name works here.
-                using (ServiceController wuAuServ = new ServiceController(displayServiceName))
+                using (ServiceController service = new ServiceController(displayServiceName))
                 {
                     // If service is already started no point in trying to start it
-                    if (!(wuAuServ.Status == ServiceControllerStatus.Running))
+                    if (!(service.Status == ServiceControllerStatus.Running))
                     {
-                        wuAuServ.Start();
-                        TimeSpan tSpan = TimeSpan.FromSeconds((double)timeout);
-                        wuAuServ.WaitForStatus(ServiceControllerStatus.Running, tSpan);
+                        service.Start();
+                        TimeSpan tSpan = TimeSpan.FromSeconds(timeout);
+                        service.WaitForStatus(ServiceControllerStatus.Running, tSpan);
                     }
                     else
                     {
@@ -328,13 +327,13 @@ namespace Installer.InstallTools
                     }
 
                 }
-                using (ServiceController wuAuServ = new ServiceController(serviceName))
+                using (ServiceController service = new ServiceController(serviceName))
                 {
-                    if (wuAuServ.Status != ServiceControllerStatus.Stopped)
+                    if (service.Status != ServiceControllerStatus.Stopped)
                     {
-                        wuAuServ.Stop();
-                        TimeSpan tSpan = TimeSpan.FromSeconds((double)timeout);
-                        wuAuServ.WaitForStatus(ServiceControllerStatus.Stopped, tSpan);
+                        service.Stop();
+                        TimeSpan tSpan = TimeSpan.FromSeconds(timeout);
+                        service.WaitForStatus(ServiceControllerStatus.Stopped, tSpan);
                     }
                 }
             }
@@ -375,14 +374,14 @@ namespace Installer.InstallTools
 
                 }
 
-                using (ServiceController msmq = new ServiceController(serviceName))
+                using (ServiceController service = new ServiceController(serviceName))
                 {
-                    if (msmq.Status != ServiceControllerStatus.Stopped)
+                    if (service.Status != ServiceControllerStatus.Stopped)
                     {
-                        msmq.Stop();
-                        msmq.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(timeout));
-                        msmq.Start();
-                        msmq.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(timeout));
+                        service.Stop();
+                        service.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromSeconds(timeout));
+                        service.Start();
+                        service.WaitForStatus(ServiceControllerStatus.Running, TimeSpan.FromSeconds(timeout));
                     }
                 }
             }
@@ -628,10 +627,10 @@ namespace Installer.InstallTools
                 {
                     // Builds the authority from bytes 1 to 4 with byte 1 as the lowest. This path
                     // only runs when bytes 5 and 6 are zero.
-                    Int64 iVal = (Int32)(sidBytes[1]) +
-                                 (Int32)(sidBytes[2] << 8) +
-                                 (Int32)(sidBytes[3] << 16) +
-                                 (Int32)(sidBytes[4] << 24);
+                    Int64 iVal = sidBytes[1] +
+                                 (sidBytes[2] << 8) +
+                                 (sidBytes[3] << 16) +
+                                 (sidBytes[4] << 24);
                     strSid.Append("-");
                     strSid.Append(iVal.ToString()); //identifier
                 }
@@ -679,19 +678,16 @@ namespace Installer.InstallTools
         /// </summary>
         private static bool CheckAccountWriteAccessOnFolder(String acctName, String directory)
         {
-            String targetDirectory = directory;
-            String sid = acctName;
-
             try
             {
-                DirectoryInfo dInfo = new DirectoryInfo(targetDirectory);
+                DirectoryInfo dInfo = new DirectoryInfo(directory);
                 DirectorySecurity dSecurity = dInfo.GetAccessControl(AccessControlSections.All);
 
                 AuthorizationRuleCollection arc = dSecurity.GetAccessRules(true, true, typeof(NTAccount));
 
                 foreach (FileSystemAccessRule rule in arc)
                 {
-                    if (rule.IdentityReference.Value.Equals(sid, StringComparison.CurrentCultureIgnoreCase))
+                    if (rule.IdentityReference.Value.Equals(acctName, StringComparison.CurrentCultureIgnoreCase))
                     {
                         // Only the WriteData right is tested. Other write-related rights do not
                         // count.

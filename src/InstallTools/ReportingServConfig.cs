@@ -593,7 +593,7 @@ namespace Installer.InstallTools
                 if (config.DatabaseExists(cReportServer))
                 {
                     dbName = cReportServer;
-                    tempDB = cReportServer + @"TempDB";
+                    tempDB = cReportServer + cSQLTempDB;
                 }
                 else if (config.DatabaseExists(@"ReportServer$" + InstanceName))
                 {
@@ -820,7 +820,7 @@ namespace Installer.InstallTools
 
             else
             {
-                CreateVirtualDir(WebRoot, "ReportServer");
+                CreateVirtualDir(WebRoot, cReportServer);
 
                 string ScriptDB = GenerateDBScript(cReportServer);
 
@@ -1561,8 +1561,6 @@ namespace Installer.InstallTools
         {
             // Reads a string value under HKLM through the raw registry API. Any other parent key
             // is refused. The 257 access mask matches the one in readRegistryKeyX64Exist.
-            string keyName = parentKey.Name;
-
             value = null;
 
             if (parentKey != Microsoft.Win32.Registry.LocalMachine)
@@ -1571,14 +1569,12 @@ namespace Installer.InstallTools
                 return false;
             }
 
-            uint PDWORD_MAX = 2147483650;
-            uint HKEY_LOCAL_MACHINE = PDWORD_MAX;
+            uint HKEY_LOCAL_MACHINE = 2147483650;
             UIntPtr hkHandler;
 
             UInt32 tempCount = 0;
             UInt32 tempType;
             byte[] tempBytes = null;
-            string tempV;
 
 
             try
@@ -2241,9 +2237,9 @@ namespace Installer.InstallTools
 
                 // The list is built for reportServerInstance only, so true needs an instance whose
                 // InstanceName equals it exactly.
-                System.Collections.ArrayList RStation = GetReportServerInstanceList(reportServerInstance);
+                System.Collections.ArrayList rsInstances = GetReportServerInstanceList(reportServerInstance);
 
-                foreach (string inst in RStation)
+                foreach (string inst in rsInstances)
                 {
                     if (inst == reportServerInstance)
                     {
@@ -2279,8 +2275,7 @@ namespace Installer.InstallTools
                 }
 
                 SetupLog.Write(localRSInstanceName);
-                bool test = readRegistryValue(Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\Microsoft\Microsoft SQL Server\Instance Names\RS", localRSInstanceName, out value);
-                if (test)
+                if (readRegistryValue(Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\Microsoft\Microsoft SQL Server\Instance Names\RS", localRSInstanceName, out value))
                 {
                     SetupLog.Write("1 " + value);
                     // Once the managed read of the first step has succeeded, a failed second step
@@ -2328,8 +2323,7 @@ namespace Installer.InstallTools
                 SetupLog.Write(localSQLInstanceName);
                 // Same two-step lookup as GetRSRegEntry, but the mapping comes from Instance
                 // Names\SQL.
-                bool test = readRegistryValue(Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\Microsoft\Microsoft SQL Server\Instance Names\SQL", localSQLInstanceName, out value);
-                if (test)
+                if (readRegistryValue(Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\Microsoft\Microsoft SQL Server\Instance Names\SQL", localSQLInstanceName, out value))
                 {
                     SetupLog.Write("1 " + value);
                     if (!readRegistryValue(Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\Microsoft\Microsoft SQL Server\" + value + @"\Setup", keyName, out value))
@@ -2391,19 +2385,15 @@ namespace Installer.InstallTools
         /// <returns></returns>
         private static bool readRegistryKeyX64Exist(Microsoft.Win32.RegistryKey parentKey, string subKey)
         {
-            string keyName = parentKey.Name;
-
             if (parentKey != Microsoft.Win32.Registry.LocalMachine)
             {
                 SetupLog.Write("readRegisterX64 only work for HKLM");
                 return false;
             }
 
-            uint PDWORD_MAX = 2147483650;
-            uint HKEY_LOCAL_MACHINE = PDWORD_MAX;
+            uint HKEY_LOCAL_MACHINE = 2147483650;
             UIntPtr hkHandler;
                         
-            string tempV;
 
             try
             {
@@ -2653,12 +2643,11 @@ namespace Installer.InstallTools
                 config = new ConfigureSQL();
                 config.SetConnectionString(gConnectionStr);
                 
-                // Uses the same database resolution order as SetAutoClose. The first case
-                // hard-codes "ReportServerTempDB", which equals cReportServer + cSQLTempDB.
+                // Uses the same database resolution order as SetAutoClose.
                 if (config.DatabaseExists(cReportServer))
                 {
                     dbReportServerName = cReportServer;
-                    tempDB = "ReportServerTempDB";
+                    tempDB = cReportServer + cSQLTempDB;
                 }
                 else if (config.DatabaseExists(@"ReportServer$" + InstanceName))
                 {
@@ -2912,9 +2901,9 @@ namespace Installer.InstallTools
                                 string newtoAdd =toAdd.Replace("<Reporting Services install directory>", rsInstallPath);
                                 newtoAdd = newtoAdd.Replace("<DLL_NAME>", fi.Name);
                                 newtoAdd = newtoAdd.Replace("<Visual Studio install directory>", vs2005InstallPath);
-                                XmlDocument XD = new XmlDocument();
-                                XD.LoadXml(newtoAdd);
-                                XmlNode oNode = oDoc.ImportNode(XD.FirstChild, true);
+                                XmlDocument toAddDoc = new XmlDocument();
+                                toAddDoc.LoadXml(newtoAdd);
+                                XmlNode oNode = oDoc.ImportNode(toAddDoc.FirstChild, true);
 
                                 //Skip the file when a code group with the same Url is already in the config file
                                 XmlNode xnNewAdded = oNode.SelectSingleNode(@"//IMembershipCondition");
@@ -2949,9 +2938,9 @@ namespace Installer.InstallTools
                         {
                             string newtoAdd =toAdd.Replace("<Reporting Services install directory>", rsInstallPath);
                             newtoAdd=newtoAdd.Replace("<Visual Studio install directory>", vs2005InstallPath);
-                            XmlDocument XD = new XmlDocument();
-                            XD.LoadXml(newtoAdd);
-                            XmlNode oNode = oDoc.ImportNode(XD.FirstChild, true);
+                            XmlDocument toAddDoc = new XmlDocument();
+                            toAddDoc.LoadXml(newtoAdd);
+                            XmlNode oNode = oDoc.ImportNode(toAddDoc.FirstChild, true);
                             oRoot.PrependChild(oNode);
                         }
                         // The file is saved only when the insertion finished without an exception;

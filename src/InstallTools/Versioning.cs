@@ -13,7 +13,7 @@ namespace Installer.InstallTools {
   using InstallerUtil;
 
   public class Versioning {
-    private const string UinstallRegKeyTemplate = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{0}";
+    private const string UninstallRegKeyTemplate = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\{0}";
 
     public bool CheckForAllowedVersions(string versionsAllowed) {
       if (string.IsNullOrEmpty(versionsAllowed)) {
@@ -33,8 +33,7 @@ namespace Installer.InstallTools {
         productInfoVersion = Regex.Replace(productInfoVersion, @"^(\d+)$", @"$1.0", RegexOptions.Singleline);
 
         Version productInfoVersionParsed;
-        var parseSucess = Version.TryParse(productInfoVersion, out productInfoVersionParsed);
-        if (!parseSucess) {
+        if (!Version.TryParse(productInfoVersion, out productInfoVersionParsed)) {
           GlobalLog.LogError(
             "CheckForAllowedVersions could not parse product info version: {0}",
             productInfoVersion);
@@ -44,8 +43,7 @@ namespace Installer.InstallTools {
         // Version equality compares every field that is present, so "21.0" does not match
         // "21.0.0". One bad entry in versionsAllowed throws here, when the lazy Select is
         // enumerated, and the catch then returns false.
-        var isAllowed = versionsParsed.Contains(productInfoVersionParsed);
-        return isAllowed;
+        return versionsParsed.Contains(productInfoVersionParsed);
       } catch (Exception ex) {
         GlobalLog.LogError(ex, "CheckForAllowedVersions encountered a problem");
         return false;
@@ -58,13 +56,13 @@ namespace Installer.InstallTools {
         return false;
       }
       var isNewer = false;
-      var uinstRegPath = string.Format(UinstallRegKeyTemplate, installProductName);
-      var isPriorInstallComplete = IsPriorInstallComplete(uinstRegPath);
-      var isDisplayVersionGreatherThanCurrent = IsDisplayVersionGreatherThanCurrent(uinstRegPath, currentDisplayVersion);
+      var uninstRegPath = string.Format(UninstallRegKeyTemplate, installProductName);
+      var isPriorInstallComplete = IsPriorInstallComplete(uninstRegPath);
+      var isDisplayVersionAtLeastCurrent = IsDisplayVersionAtLeastCurrent(uninstRegPath, currentDisplayVersion);
 
       // The non-short-circuit & makes no difference here, because both flags were already computed
       // above.
-      if (isPriorInstallComplete & isDisplayVersionGreatherThanCurrent) {
+      if (isPriorInstallComplete & isDisplayVersionAtLeastCurrent) {
         isNewer = true;
       }
 
@@ -103,7 +101,7 @@ namespace Installer.InstallTools {
       return false;
     }
 
-    private bool IsDisplayVersionGreatherThanCurrent(string uninstRegPath, string currentDisplayVersion) {
+    private bool IsDisplayVersionAtLeastCurrent(string uninstRegPath, string currentDisplayVersion) {
       var priorDisplayVersion = GetValueFromHkeyLocalMachine(uninstRegPath, "DisplayVersion");
       var priorDisplayVersionAsVersion = CastStringToVersion(priorDisplayVersion);
       var currentDisplayVersionAsVersion = CastStringToVersion(currentDisplayVersion);

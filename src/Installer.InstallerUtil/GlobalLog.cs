@@ -74,10 +74,10 @@ namespace Installer.InstallerUtil
             XElement variable = xLogOption.Element("LogFileTemplate");
             if (variable != null)
             {
-                string strinValue = variable.Value;
-                if (strinValue != null && strinValue != String.Empty)
+                string stringValue = variable.Value;
+                if (stringValue != null && stringValue != String.Empty)
                 {
-                    _logFileNameTemplate = strinValue;
+                    _logFileNameTemplate = stringValue;
                 }
             }
             XElement xLogSwitch = xLogOption.Element("Switch");

@@ -78,10 +78,10 @@ namespace Security.Configuration
         {
             // Checks every named database before changing anything, so a missing database fails
             // without partial membership.
-            var databaseNameExists = RoleMembership.Where(r => string.IsNullOrEmpty(r.DatabaseName) == false)
+            var databaseNameMissing = RoleMembership.Where(r => string.IsNullOrEmpty(r.DatabaseName) == false)
                                                    .Any(role => Server.Databases.Contains(role.DatabaseName) == false);
 
-            if (databaseNameExists)
+            if (databaseNameMissing)
             {
                 throw new InvalidOperationException(string.Format("Database name specified within role(s) collection does not exist."));
             }

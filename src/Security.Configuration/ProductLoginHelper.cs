@@ -23,10 +23,10 @@ namespace Security.Configuration
 
             var loginConfiguration = LoginConfigurationFactory.Create(databaseAuthenticationType, name, phrase, roleMemberships);
 
-            IProductLogin iProductLogin = ProductLoginFactory.Create(connectionString, loginConfiguration);
+            IProductLogin productLogin = ProductLoginFactory.Create(connectionString, loginConfiguration);
 
             // A null from either factory surfaces here as a NullReferenceException.
-            iProductLogin.Create();
+            productLogin.Create();
         }
 
         public void CreateProductLogin(string connectionString, 
@@ -52,12 +52,12 @@ namespace Security.Configuration
             return databaseRoleMemberships.Concat(serverRoleMemberships).ToArray();
         }
 
-        private static RoleMembership[] CreateServerRoleMemberships(string severRolesText)
+        private static RoleMembership[] CreateServerRoleMemberships(string serverRolesText)
         {
             // Items are not trimmed, so "a, b" gives a server role named " b".
-            return string.IsNullOrEmpty(severRolesText)  ?
+            return string.IsNullOrEmpty(serverRolesText)  ?
                    new string[] { }.Select(serverRole => new RoleMembership(serverRole, null)).ToArray() :
-                   severRolesText.Split(DELIMITER).Select(serverRole => new RoleMembership(serverRole, null)).ToArray();
+                   serverRolesText.Split(DELIMITER).Select(serverRole => new RoleMembership(serverRole, null)).ToArray();
         }
 
         private static RoleMembership[] CreateDatabaseRoleMemberships(string databasesText, string rolesText)

@@ -27,17 +27,12 @@ namespace Installer
         /// <param name="e">arguments to the call</param>
         private void Application_Startup(object sender, StartupEventArgs e)
         {
-            string xmlFileName = null;
-
             // The config files are looked up beside the executable, not in the working directory.
             string mainDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);       // get the executing path of the program
             // The uninstall page later copies MainPath into the globalSetupPath attribute.
             Properties["MainPath"] = mainDir;                                                       // set the mainpath for the whole application
 
-            string xmlConfigFileName =
-                (xmlFileName != null)
-                    ? mainDir + "\\" + xmlFileName
-                    : mainDir + "\\setup.xml";
+            string xmlConfigFileName = mainDir + "\\setup.xml";
             XElement configXml = this.ReadConfigxml(xmlConfigFileName);
             if (configXml == null)
             {
@@ -66,7 +61,7 @@ namespace Installer
 
             GlobalPropertyStore globalInformation = new GlobalPropertyStore(xmlInstallerInformation.Element("InstallGlobal"), true);
             Properties["GlobalXml"] = globalInformation.GlobalElement;
-            GlobalLog.Log(InstallerUtil.GlobalLog.LogLevel.Info, string.Format("Global is set."), globalInformation.GlobalElement);
+            GlobalLog.Log(InstallerUtil.GlobalLog.LogLevel.Info, "Global is set.", globalInformation.GlobalElement);
             // The culture is set before the first resource strings are read, so the confirmation
             // dialog uses the configured language.
             this.SetLanguage(globalInformation);
@@ -80,7 +75,7 @@ namespace Installer
             }
             else
             {
-                GlobalLog.Log(this, InstallerUtil.GlobalLog.LogLevel.Warning, string.Format("Uninstall is called, but it is called with less than 1 Arg. The Args are supposed to be Args[0] = IONEEM"), null);
+                GlobalLog.Log(this, InstallerUtil.GlobalLog.LogLevel.Warning, "Uninstall is called, but it is called with less than 1 Arg. The Args are supposed to be Args[0] = IONEEM", null);
                 uninstallApplicationName = LocalizationString.GetGeneralString("this_application");   // set it to "This Application" or equivalent
             }
 

@@ -115,8 +115,7 @@ namespace Installer
         private void Page_Initialized(object sender, EventArgs e)
         {
             // get the xml corresponding to this page
-            XElement elementParameter = ((UninstWindow1)Application.Current.MainWindow).PageConfig(this.pageName);
-            this.xmlPageConfig = elementParameter;
+            this.xmlPageConfig = ((UninstWindow1)Application.Current.MainWindow).PageConfig(this.pageName);
             // Success is recorded only from NotSet, so a new run must start from NotSet.
             this.passedMode = PassedMode.NotSet;
             if (this.brokerUser == null)
@@ -125,10 +124,10 @@ namespace Installer
             }
 
             // Preset request list and check whether there are requests pending execution.
-            System.Xml.Linq.XElement RequestListXml = this.GetPresetRequestListParm();
-            Installer.InstallerUtil.GlobalLog.Log(InstallerUtil.GlobalLog.LogLevel.Info, "BrokerElemenet: {0}", RequestListXml);
+            XElement requestListXml = this.GetPresetRequestListParm();
+            Installer.InstallerUtil.GlobalLog.Log(InstallerUtil.GlobalLog.LogLevel.Info, "BrokerElemenet: {0}", requestListXml);
             // The request list has to be preset before RunBroker is called.
-            this.brokerUser.PresetRequestList(RequestListXml);
+            this.brokerUser.PresetRequestList(requestListXml);
 
             // Start broker
             if (this.brokerUser.RunBroker())
@@ -169,8 +168,8 @@ namespace Installer
 
             // Success is recorded only from NotSet, so the new run starts from NotSet.
             this.passedMode = PassedMode.NotSet;
-            System.Xml.Linq.XElement RequestListXml = this.GetPresetRequestListParm();
-            this.brokerUser.PresetRequestList(RequestListXml);
+            XElement requestListXml = this.GetPresetRequestListParm();
+            this.brokerUser.PresetRequestList(requestListXml);
 
             // Start broker
             if (this.brokerUser.RunBroker())
@@ -253,8 +252,6 @@ namespace Installer
                 this.CheckFailStack.Visibility = System.Windows.Visibility.Visible;
                 this.CheckPassStack.Visibility = System.Windows.Visibility.Hidden;
             }
-
-            UninstWindow1 uninstWindow = (UninstWindow1)Application.Current.MainWindow;
         }
 
         /// <summary>Notify that broker start to run requests.</summary>
@@ -281,7 +278,6 @@ namespace Installer
         /// <param name="e">Event args for Click event.</param>
         private void Page_Loaded(object sender, RoutedEventArgs e)
         {
-            UninstWindow1 uninstWindow = (UninstWindow1)Application.Current.MainWindow;
         }
 
         /// <summary>Set whether the back-button can be triggered.</summary>
