@@ -1895,7 +1895,7 @@ namespace Installer.InstallTools
 
             string RSconfigPath = string.Empty;
 
-            String winPath = null;
+            String rsConfigArgs = null;
 
             try
             {
@@ -1930,11 +1930,11 @@ namespace Installer.InstallTools
                 // <user> -p <password>".
                 if (userName.Contains(@"\"))
                 {
-                    winPath = " -c -m " + APPServer + " -s " + DBServer + DBinstanceName + RSinstanceName + " -d " + reportServer + " -a Windows";
+                    rsConfigArgs = " -c -m " + APPServer + " -s " + DBServer + DBinstanceName + RSinstanceName + " -d " + reportServer + " -a Windows";
                 }
                 else
                 {
-                    winPath = " -c -m " + APPServer + " -s " + DBServer + DBinstanceName + RSinstanceName + " -d " + reportServer + " -a SQL -u " + userName + " -p " + Password;
+                    rsConfigArgs = " -c -m " + APPServer + " -s " + DBServer + DBinstanceName + RSinstanceName + " -d " + reportServer + " -a SQL -u " + userName + " -p " + Password;
                 }
 
                 // SqlProgramDir is joined to "100\Tools\binn\rsconfig.exe" by concatenation, so it
@@ -1951,11 +1951,11 @@ namespace Installer.InstallTools
                 SetupLog.Write(commonClassInst.GetLogString("ReportingServConfig_cs_16") + path);
                 // The password is masked only in this log line; the tool's own output below is
                 // logged as returned.
-                SetupLog.Write(winPath.Replace(" -p " + Password, " -p ********"));
+                SetupLog.Write(rsConfigArgs.Replace(" -p " + Password, " -p ********"));
 
                 // The tool's exit status is not checked, so true means the tool was launched
                 // without an exception.
-                string txt = winUtilObj.RunExecutable(path, winPath);
+                string txt = winUtilObj.RunExecutable(path, rsConfigArgs);
 
                 SetupLog.Write(txt);
             }
@@ -2502,12 +2502,12 @@ namespace Installer.InstallTools
                 aspNETConfigPath += cAspDotNetVersionString;
 
                 string path = "\"" + aspNETConfigPath + "\\aspnet_regiis.exe" + '\"';
-                string winPath = " -i ";
+                string cmdArgs = " -i ";
 
                 SetupLog.Write("Running aspnet_regiis.exe: " + path);
 
                 // True means only that the tool was launched; its output is logged and not parsed.
-                string txt = winUtilObj.RunExecutable(path, winPath);
+                string txt = winUtilObj.RunExecutable(path, cmdArgs);
 
                 SetupLog.Write(txt);
 
@@ -2989,18 +2989,18 @@ namespace Installer.InstallTools
                     }
 
                     // Replace the Render section
-                    string one = originalXml.Substring(0, renderStart);
+                    string beforeRender = originalXml.Substring(0, renderStart);
                     // Everything from "<Render>" up to, but not including, "</Render>" is
                     // replaced, so the existing renderer list is discarded rather than merged and
                     // the closing tag is kept from the file.
-                    string three = originalXml.Substring(renderEnd);
+                    string afterRender = originalXml.Substring(renderEnd);
 
                     // The two A4 PDF entries differ only in page size: portrait is 8.27in wide by
                     // 11.69in high and landscape swaps them to 11.69in wide by 8.27in high. Both
                     // have 0.1in side margins.
                     string insert = @"<Render><Extension Name=""PDF_A4"" Type=""Microsoft.ReportingServices.Rendering.ImageRenderer.PDFRenderer,Microsoft.ReportingServices.ImageRendering""><Configuration><OverrideNames><Name Language=""en-US"">PDF (A4)</Name></OverrideNames><DeviceInfo><OutputFormat>PDF</OutputFormat><MarginLeft>0.1in</MarginLeft><MarginRight>0.1in</MarginRight><PageHeight>11.69in</PageHeight><PageWidth>8.27in</PageWidth></DeviceInfo></Configuration></Extension><Extension Name=""PDF_A4Landscape"" Type=""Microsoft.ReportingServices.Rendering.ImageRenderer.PDFRenderer,Microsoft.ReportingServices.ImageRendering""><Configuration><OverrideNames><Name Language=""en-US"">PDF (A4 Landscape)</Name></OverrideNames><DeviceInfo><OutputFormat>PDF</OutputFormat><MarginLeft>0.1in</MarginLeft><MarginRight>0.1in</MarginRight><PageHeight>8.27in</PageHeight><PageWidth>11.69in</PageWidth></DeviceInfo></Configuration></Extension><Extension Name=""XML"" Type=""Microsoft.ReportingServices.Rendering.DataRenderer.XmlDataReport,Microsoft.ReportingServices.DataRendering"" /><Extension Name=""NULL"" Type=""Microsoft.ReportingServices.Rendering.NullRenderer.NullReport,Microsoft.ReportingServices.NullRendering"" Visible=""false"" /><Extension Name=""CSV"" Type=""Microsoft.ReportingServices.Rendering.DataRenderer.CsvReport,Microsoft.ReportingServices.DataRendering"" /><Extension Name=""ATOM"" Type=""Microsoft.ReportingServices.Rendering.DataRenderer.AtomDataReport,Microsoft.ReportingServices.DataRendering"" Visible=""false"" /><Extension Name=""PDF"" Type=""Microsoft.ReportingServices.Rendering.ImageRenderer.PDFRenderer,Microsoft.ReportingServices.ImageRendering"" /><Extension Name=""RGDI"" Type=""Microsoft.ReportingServices.Rendering.ImageRenderer.RGDIRenderer,Microsoft.ReportingServices.ImageRendering"" Visible=""false"" /><Extension Name=""HTML4.0"" Type=""Microsoft.ReportingServices.Rendering.HtmlRenderer.Html40RenderingExtension,Microsoft.ReportingServices.HtmlRendering"" Visible=""false"" /><Extension Name=""MHTML"" Type=""Microsoft.ReportingServices.Rendering.HtmlRenderer.MHtmlRenderingExtension,Microsoft.ReportingServices.HtmlRendering"" /><Extension Name=""EXCEL"" Type=""Microsoft.ReportingServices.Rendering.ExcelRenderer.ExcelRenderer,Microsoft.ReportingServices.ExcelRendering"" /><Extension Name=""RPL"" Type=""Microsoft.ReportingServices.Rendering.RPLRendering.RPLRenderer,Microsoft.ReportingServices.RPLRendering"" Visible=""false"" LogAllExecutionRequests=""false"" /><Extension Name=""IMAGE"" Type=""Microsoft.ReportingServices.Rendering.ImageRenderer.ImageRenderer,Microsoft.ReportingServices.ImageRendering"" /><Extension Name=""WORD"" Type=""Microsoft.ReportingServices.Rendering.WordRenderer.WordDocumentRenderer,Microsoft.ReportingServices.WordRendering"" />";
 
-                    string final = one + insert + three;
+                    string final = beforeRender + insert + afterRender;
 
                     // Write the file
                     System.IO.File.WriteAllText(rsInstallPath + @"ReportServer\rsreportserver.config", final);
@@ -3011,12 +3011,12 @@ namespace Installer.InstallTools
                 }
             }
             // A fixed 30-second pause before the method reports success.
-            SleepWhieReportServerConfigures();
+            SleepWhileReportServerConfigures();
             SetupLog.Write("UpdateRSConfig successful");
             return true;
         }
 
-        private static void SleepWhieReportServerConfigures()
+        private static void SleepWhileReportServerConfigures()
         {
             // A fixed 30-second delay with no condition checked.
             System.Threading.Thread.Sleep(TimeSpan.FromSeconds(30));
@@ -3290,10 +3290,9 @@ namespace Installer.InstallTools
                     //Single File Case
                     string scrFile = System.IO.Path.Combine(filePath, fileName);
                     string dstFile = System.IO.Path.Combine(path, fileName);
-                    System.IO.FileInfo fileName1 = new System.IO.FileInfo(System.IO.Path.Combine(filePath, fileName));
-                    // The doubled mask is the same as testing the Directory flag once; a directory
-                    // given as fileName returns false.
-                    if ((fileName1.Attributes & System.IO.FileAttributes.Directory & System.IO.FileAttributes.Directory) == System.IO.FileAttributes.Directory)
+                    System.IO.FileInfo fileInfo = new System.IO.FileInfo(System.IO.Path.Combine(filePath, fileName));
+                    // A directory given as fileName returns false.
+                    if ((fileInfo.Attributes & System.IO.FileAttributes.Directory) == System.IO.FileAttributes.Directory)
                     {
                         SetupLog.Write(String.Format("CopybinFile function has wrong parameter. {0} is not a file, it is a diretory", System.IO.Path.Combine(filePath, fileName)));
                         return false;
@@ -3914,7 +3913,7 @@ namespace Installer.InstallTools
         public bool IsReportServerFunctioning2008(string serverName, string instanceName, int timeoutValue)
         {
             //to speed up 
-            if ((GetRSVersion(instanceName).ToString()) != ReportServerVersion.RS2008.ToString())
+            if (GetRSVersion(instanceName) != ReportServerVersion.RS2008.ToString())
             {
                 return false;
             }
@@ -3928,17 +3927,17 @@ namespace Installer.InstallTools
 
                 string rsInstallDir = this.GetReportServerDirectory2008(instanceName);
 
-                string slash = string.Empty;
+                string port = string.Empty;
                 if (IsOSXP())
                 {
-                    slash = @":8080/";
+                    port = @":8080/";
                 }
                 else
                 {
-                    slash = @":80/";
+                    port = @":80/";
                 }
 
-                rs.Url = "http://" + serverName + slash + rsInstallDir + "/ReportService2005.asmx";
+                rs.Url = "http://" + serverName + port + rsInstallDir + "/ReportService2005.asmx";
                 SetupLog.Write(rs.Url);
 
                 // timeoutValue is given to the proxy as is.
@@ -3995,17 +3994,17 @@ namespace Installer.InstallTools
 
                 string rsInstallDir = this.GetReportServerDirectory2008(instanceName);
 
-                string slash = string.Empty;
+                string port = string.Empty;
                 if (IsOSXP())
                 {
-                    slash = @":8080/";
+                    port = @":8080/";
                 }
                 else
                 {
-                    slash = @":80/";
+                    port = @":80/";
                 }
 
-                rs.Url = "http://" + serverName + slash + rsInstallDir + "/ReportService2005.asmx";
+                rs.Url = "http://" + serverName + port + rsInstallDir + "/ReportService2005.asmx";
 
                 SetupLog.Write(rs.Url);
 
