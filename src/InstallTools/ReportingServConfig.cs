@@ -3290,7 +3290,7 @@ namespace Installer.InstallTools
                     //Single File Case
                     string scrFile = System.IO.Path.Combine(filePath, fileName);
                     string dstFile = System.IO.Path.Combine(path, fileName);
-                    System.IO.FileInfo fileInfo = new System.IO.FileInfo(System.IO.Path.Combine(filePath, fileName));
+                    System.IO.FileInfo fileInfo = new System.IO.FileInfo(scrFile);
                     // A directory given as fileName returns false.
                     if ((fileInfo.Attributes & System.IO.FileAttributes.Directory) == System.IO.FileAttributes.Directory)
                     {
